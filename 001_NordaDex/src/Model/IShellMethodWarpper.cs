@@ -1,0 +1,12 @@
+using System;
+
+namespace NordaDex.Model
+{
+    public interface IShellMethodWarpper
+    {
+        string InjectMethodEnd { get; }
+        event Action<string, object> Notify;
+        event Action<Action> UIExecute;
+        event Action<Action> OpenInForeground;
+    }
+}

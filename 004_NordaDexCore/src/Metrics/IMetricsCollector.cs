@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+
+namespace NordaDex.Core.Metrics
+{
+    public interface IMetricsCollector
+    {
+        /// <param name="metricsType">metrics type</param>
+        /// <param name="metricsData">metrics contents</param>
+        void Collect(string metricsType, IDictionary<string, string> metricsData = null, bool alwaysSend = false);
+
+        /// <summary>
+        /// Same as Collect but blocks until the data is sent. alwaysSend presumably bypasses
+        /// Disable.
+        /// </summary>
+        void CollectSync(string metricsType, IDictionary<string, string> metricsData = null, bool alwaysSend = false);
+
+        void Enable();
+
+        void Disable();
+    }
+}

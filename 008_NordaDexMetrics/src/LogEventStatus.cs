@@ -1,0 +1,9 @@
+namespace NordaDex.Metrics
+{
+    public enum LogEventStatus
+    {
+        SuccessfullySent,
+        Cached,
+        NotSent
+    };
+}

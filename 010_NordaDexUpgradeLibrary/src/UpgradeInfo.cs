@@ -1,0 +1,9 @@
+namespace NordaDex.UpgradeLibrary
+{
+    public class UpgradeInfo
+    {
+        public UpgradeVersion Mandatory { get; set; }
+        public UpgradeVersion Optional { get; set; }
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace NordaDex.UpgradeLibrary
+{
+    public class UpgradeVersion
+    {
+        public string Version { get; set; }
+        public bool HasUpgrade { get; set; }
+    }
+}
