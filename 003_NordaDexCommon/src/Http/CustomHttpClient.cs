@@ -36,7 +36,7 @@ namespace NordaDex.Common.Http
             }
         }
 
-        public async Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHearders, bool clearHeaders = false)
+        public async Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHearders = null, bool clearHeaders = false)
         {
             if (Uri.UriSchemeHttps != uri?.Scheme)
             {

@@ -67,7 +67,7 @@ namespace NordaDex.Common.Metrics
             {
                 OnCollectSync(metricsData);
                 LogEventStatus? status = qsLibrary?.LogEventWaited(metricsType, metricsData);
-                if (status == LogEventStatus.OK)
+                if (status == LogEventStatus.SuccessfullySent)
                 {
                     Logger.Info($"Success to report this metric event {metricsType}");
                 }

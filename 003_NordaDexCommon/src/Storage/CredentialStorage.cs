@@ -22,9 +22,9 @@ namespace NordaDex.Common.Storage
         private const int GENERIC_TYPE = 1;
 
         /// <summary>
-        /// Suffix appended to every key, built from the account domain SID of the current user.
+        /// Suffix appended to every key, built from the account domain name of the current user.
         /// </summary>
-        private readonly string sessionID = $".{WindowsIdentity.GetCurrent().User.AccountDomainSid}";
+        private readonly string sessionID = $".{Environment.UserDomainName}";
 
         /// <summary>
         /// Write string

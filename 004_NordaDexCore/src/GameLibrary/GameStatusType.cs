@@ -7,6 +7,8 @@ namespace NordaDex.Core.GameLibrary
     {
         UnInstall,
         Installing,
-        Installed
+        Installed,
+        Absent,
+        Idle
     }
 }

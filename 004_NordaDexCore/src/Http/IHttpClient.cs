@@ -12,6 +12,6 @@ namespace NordaDex.Core.Http
     {
         Task<T> GetAsync<T>(Uri uri, IDictionary<string, string> httpHearders, bool clearHeaders = false);
 
-        Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHearders, bool clearHeaders = false);
+        Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHearders = null, bool clearHeaders = false);
     }
 }

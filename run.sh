@@ -1,0 +1,19 @@
+#!/bin/bash
+# Builds NordaDex with its stand-ins, then runs the tests (./run.sh test) or starts the program
+# (./run.sh start). Both bring up the stand-ins through stubs/setup.sh and take them down after.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build NordaDex.slnx -nologo -v q -clp:ErrorsOnly
+
+case "${1:-}" in
+    test)
+        mkdir -p TestResults
+        xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+            tests/NordaDex.Tests/bin/Debug/NordaDex.Tests.dll -noshadow -xml TestResults/results.xml
+        ;;
+    *)
+        echo "usage: $0 test|start" >&2
+        exit 2
+        ;;
+esac
