@@ -5,12 +5,14 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build NordaDex.slnx -nologo -v q -clp:ErrorsOnly
+stubs/setup.sh up
+trap 'stubs/setup.sh down' EXIT
 
 case "${1:-}" in
     test)
         mkdir -p TestResults
         xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-            tests/NordaDex.Tests/bin/Debug/NordaDex.Tests.dll -noshadow -xml TestResults/results.xml
+            tests/NordaDex.Tests/bin/Debug/NordaDex.Tests.dll -noappdomain -xml TestResults/results.xml
         ;;
     *)
         echo "usage: $0 test|start" >&2
