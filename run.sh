@@ -10,8 +10,10 @@ trap 'stubs/setup.sh down' EXIT
 
 case "${1:-}" in
     test)
-        mkdir -p TestResults
-        xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+        runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+        # The tests keep their user data (registry, protected storage, credentials) in a home of their own.
+        rm -rf TestResults/home && mkdir -p TestResults/home
+        HOME="$PWD/TestResults/home" xvfb-run -a mono "$runner" \
             tests/NordaDex.Tests/bin/Debug/NordaDex.Tests.dll -noappdomain -xml TestResults/results.xml
         ;;
     *)

@@ -28,6 +28,7 @@ app.Use(async (context, next) =>
 
 Metrics.Map(app, store);
 Upgrade.Map(app, store);
+BattleNet.Map(app, store);
 
 app.Run();
 
