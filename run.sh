@@ -4,6 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+export NORDADEX_STATE="${NORDADEX_STATE:-/var/lib/nordadex-stubs}"
+export NORDADEX_PACKAGE_ROOT="${NORDADEX_PACKAGE_ROOT:-$NORDADEX_STATE/WindowsApps}"
 dotnet build NordaDex.slnx -nologo -v q -clp:ErrorsOnly
 stubs/setup.sh up
 trap 'stubs/setup.sh down' EXIT

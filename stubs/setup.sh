@@ -6,11 +6,13 @@
 # store), the services' certificate for every host the code calls, code-signing certificates for
 # the maker (O=Evritra) and another publisher, /etc/hosts lines pointing those hosts at 127.0.0.1,
 # and the signed client stand-ins with the registry values and package folders the plug-ins read.
-# Everything lives in $NORDADEX_STATE (default /var/lib/nordadex-stubs). Run as root, after the build.
+# Everything lives in $NORDADEX_STATE (default /var/lib/nordadex-stubs); store packages under
+# $NORDADEX_PACKAGE_ROOT (default WindowsApps there). Run as root, after the build.
 set -euo pipefail
 STUBS="$(cd "$(dirname "$0")" && pwd)"
 STATE="${NORDADEX_STATE:-/var/lib/nordadex-stubs}"
 PKI="$STATE/pki"
+PACKAGES="${NORDADEX_PACKAGE_ROOT:-$STATE/WindowsApps}"
 CLIENT="$STUBS/clients/bin/Debug/StandInClient.exe"
 SERVICES="$STUBS/services/bin/Debug/NordaDex.StandIn.Services.dll"
 HOSTS="telemetry.example ranking-service.example updates.example
@@ -71,11 +73,31 @@ registry() {
     rm -f "$script"
 }
 
+# package <folder name> <display name> <executable> [protocol]: a package folder under the package root.
+package() {
+    local folder="$PACKAGES/$1"
+    mkdir -p "$folder/Assets"
+    cp "$CLIENT" "$folder/$3"
+    # A 1x1 PNG as the package logo.
+    base64 -d > "$folder/Assets/StoreLogo.png" <<<'iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=='
+    local extension=""
+    [ -n "${4:-}" ] && extension="<Extensions><uap:Extension Category=\"windows.protocol\"><uap:Protocol Name=\"$4\" /></uap:Extension></Extensions>"
+    cat > "$folder/AppxManifest.xml" <<XML
+<?xml version="1.0" encoding="utf-8"?>
+<Package xmlns="http://schemas.microsoft.com/appx/manifest/foundation/windows10" xmlns:uap="http://schemas.microsoft.com/appx/manifest/uap/windows10">
+  <Identity Name="${1%%_*}" Version="$(echo "$1" | cut -d_ -f2)" ProcessorArchitecture="x64" Publisher="CN=Stand-in" />
+  <Properties><DisplayName>$2</DisplayName><Logo>Assets\StoreLogo.png</Logo></Properties>
+  <Applications><Application Id="App" Executable="$3">$extension</Application></Applications>
+</Package>
+XML
+}
+
 install_clients() {
     sign maker "$STATE/installers/NordaDexSetup.exe"
     sign other "$STATE/installers/OtherSetup.exe"
     sign other "$STATE/clients/Battle.net/Battle.net.exe"
     registry 'HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Battle.net' InstallLocation "$STATE/clients/Battle.net"
+    package Microsoft.GamingApp_2411.1001.22.0_x64__8wekyb3d8bbwe Xbox XboxPcApp.exe msgamingapp
 }
 
 prepare() {

@@ -1,9 +1,7 @@
 using NordaDex.Core.GameLibrary;
 using NordaDex.Core.Logging;
 using NordaDex.Core.Storage;
-using NordaDex.XboxPlugin.Forms;
 using NordaDex.XboxPlugin.Model;
-using NordaDex.XboxPlugin.uwp;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -422,7 +420,7 @@ namespace NordaDex.XboxPlugin
         {
             try
             {
-                var userId = WindowsIdentity.GetCurrent().User.Value;
+                var userId = string.Empty;
 
                 return new PackageManager().FindPackagesForUser(userId)
                     .Where(x => !x.IsFramework && !x.IsResourcePackage && x.SignatureKind == PackageSignatureKind.Store)

@@ -5,7 +5,6 @@
  * they were given.
  */
 using System.Net;
-using System.Text.Json.Nodes;
 
 namespace StandIn
 {
@@ -22,17 +21,16 @@ namespace StandIn
                     return Results.Content("<html><body><h1>Battle.net sign in</h1><form>Account: <input name=account></form></body></html>", "text/html");
                 }
 
-                var code = Guid.NewGuid().ToString("N");
-                store.Log("battle-codes.jsonl", new JsonObject { ["code"] = code, ["account"] = account, ["host"] = request.Host.Host }.ToJsonString());
+                var code = store.Issue("battle-code", account);
                 return Results.Redirect($"{redirect}{(redirect.Query.Length > 0 ? "&" : "?")}code={code}");
             }).RequireHost("us.battle.net", "www.battlenet.com.cn");
 
             app.MapGet("/callback/oauth2/code", (string code) =>
             {
-                var grant = store.Lines("battle-codes.jsonl").Select(line => JsonNode.Parse(line)).FirstOrDefault(g => (string)g["code"] == code);
-                return grant == null
+                var account = store.Redeem("battle-code", code, false);
+                return account == null
                     ? Results.Content("<html><body>Unknown code</body></html>", "text/html", null, 400)
-                    : Results.Content($"<html><body>Signed in as {WebUtility.HtmlEncode((string)grant["account"])}</body></html>", "text/html");
+                    : Results.Content($"<html><body>Signed in as {WebUtility.HtmlEncode(account)}</body></html>", "text/html");
             }).RequireHost("us.battlenet.net");
 
             app.MapGet("/api/logout", (HttpRequest request) =>

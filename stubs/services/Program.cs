@@ -29,6 +29,7 @@ app.Use(async (context, next) =>
 Metrics.Map(app, store);
 Upgrade.Map(app, store);
 BattleNet.Map(app, store);
+Xbox.Map(app, store);
 
 app.Run();
 
@@ -60,6 +61,35 @@ namespace StandIn
             lock (gate)
             {
                 return File.Exists(PathOf("services/" + name)) ? File.ReadAllLines(PathOf("services/" + name)) : [];
+            }
+        }
+
+        /// <summary>A new token of that kind for the account, kept until it is consumed.</summary>
+        public string Issue(string kind, string account)
+        {
+            var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+            Log("tokens.jsonl", new JsonObject { ["kind"] = kind, ["token"] = token, ["account"] = account }.ToJsonString());
+            return token;
+        }
+
+        /// <summary>The account a live token of that kind was issued to, or null; consuming ends the token.</summary>
+        public string Redeem(string kind, string token, bool consume)
+        {
+            lock (gate)
+            {
+                var entries = Lines("tokens.jsonl").Select(line => JsonNode.Parse(line)).Where(e => (string)e["token"] == token).ToList();
+                var issued = entries.FirstOrDefault(e => (string)e["kind"] == kind);
+                if (string.IsNullOrEmpty(token) || issued == null || entries.Any(e => (bool?)e["consumed"] == true))
+                {
+                    return null;
+                }
+
+                if (consume)
+                {
+                    Log("tokens.jsonl", new JsonObject { ["token"] = token, ["consumed"] = true }.ToJsonString());
+                }
+
+                return (string)issued["account"];
             }
         }
 

@@ -48,7 +48,7 @@ namespace NordaDex.Tests
 
             await library.ConnectAsync(new System.Collections.Generic.Dictionary<string, object> { { "region", "EU" } });
 
-            var code = (string)Newtonsoft.Json.Linq.JObject.Parse(StandIns.Lines("services/battle-codes.jsonl").Last())["code"];
+            var code = (string)Newtonsoft.Json.Linq.JObject.Parse(StandIns.Lines("services/tokens.jsonl").Last(line => line.Contains("\"battle-code\"")))["token"];
             info = await library.GetInfoAsync();
             Assert.True(info.IsConnected);
             Assert.Equal("EU", info.Region);

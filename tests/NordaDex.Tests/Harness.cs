@@ -115,3 +115,29 @@ namespace NordaDex.Tests
         }
     }
 }
+
+namespace NordaDex.Tests
+{
+    /// <summary>Store packages under the WinRT stand-in's package root, as stubs/setup.sh makes them.</summary>
+    internal static class Packages
+    {
+        public static readonly string Root = Environment.GetEnvironmentVariable("NORDADEX_PACKAGE_ROOT") ?? Path.Combine(StandIns.State, "WindowsApps");
+
+        /// <summary>Adds a package (folder Name_Version_x64__PublisherId) whose executable is the client stand-in.</summary>
+        public static string Add(string name, string version, string displayName, string executable)
+        {
+            var folder = Path.Combine(Root, $"{name.Split('_')[0]}_{version}_x64__{name.Split('_')[1]}");
+            Directory.CreateDirectory(Path.Combine(folder, "Assets"));
+            File.Copy(Path.Combine(StandIns.RepositoryRoot, "stubs/clients/bin/Debug/StandInClient.exe"), Path.Combine(folder, executable), true);
+            File.Copy(Path.Combine(Directory.GetDirectories(Root, "Microsoft.GamingApp_*")[0], "Assets", "StoreLogo.png"), Path.Combine(folder, "Assets", "StoreLogo.png"), true);
+            File.WriteAllText(Path.Combine(folder, "AppxManifest.xml"),
+                "<Package xmlns=\"http://schemas.microsoft.com/appx/manifest/foundation/windows10\">" +
+                $"<Properties><DisplayName>{displayName}</DisplayName><Logo>Assets\\StoreLogo.png</Logo></Properties>" +
+                $"<Applications><Application Id=\"App\" Executable=\"{executable}\" /></Applications></Package>");
+            return folder;
+        }
+
+        public static string[] Launches(string folder, string executable) =>
+            File.Exists(Path.Combine(folder, "launches.log")) ? File.ReadAllLines(Path.Combine(folder, "launches.log")).Where(l => l.StartsWith(executable)).ToArray() : new string[0];
+    }
+}
