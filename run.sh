@@ -15,7 +15,7 @@ case "${1:-}" in
         runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
         # The tests keep their user data (registry, protected storage, credentials) in a home of their own.
         rm -rf TestResults/home && mkdir -p TestResults/home
-        HOME="$PWD/TestResults/home" xvfb-run -a mono "$runner" \
+        HOME="$PWD/TestResults/home" timeout 1200 xvfb-run -a mono "$runner" \
             tests/NordaDex.Tests/bin/Debug/NordaDex.Tests.dll -noappdomain -xml TestResults/results.xml
         ;;
     *)

@@ -3,7 +3,7 @@ using NordaDex.Core.GameLibrary;
 using NordaDex.Core.Logging;
 using NordaDex.Core.Storage;
 using NordaDex.Core.Metrics;
-using Lenovo.CertificateValidation;
+using Evritra.CertificateValidation;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -249,7 +249,7 @@ namespace NordaDex.CustomGamePlugin
                         }
                         switch (FileValidator.GetTrustStatus(gameInfo.InstalledPath))
                         {
-                            case TrustStatus.TRUSTED:
+                            case TrustStatus.Trusted:
                             case TrustStatus.NOT_SIGNED_REGISTERED:
                                 var info = new ProcessStartInfo(gameInfo.InstalledPath);
                                 if (!string.IsNullOrEmpty(gameInfo.Win32Arguments))
@@ -575,7 +575,7 @@ namespace NordaDex.CustomGamePlugin
             try
             {
                 PackageManager pkgManager = new PackageManager();
-                return pkgManager.FindPackagesForUser(WindowsIdentity.GetCurrent().User.Value)
+                return pkgManager.FindPackagesForUser(string.Empty)
                     .Where(x => x.IsFramework == false && x.IsResourcePackage == false && x.SignatureKind == PackageSignatureKind.Store)
                     .Where(x => x.InstalledLocation != null)
                     .ToList();

@@ -57,7 +57,6 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
         {
             Stop();
             var cancellation = navigation = new CancellationTokenSource();
-            var context = SynchronizationContext.Current;
             Task.Run(() => FetchAsync(new Uri(source), cancellation.Token)).ContinueWith(fetch =>
             {
                 if (cancellation.IsCancellationRequested || fetch.IsFaulted)
@@ -66,7 +65,7 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
                 }
 
                 content = fetch.Result.Item2;
-                OnUIThread(context, () => DOMContentLoaded?.Invoke(this, new WebViewControlDOMContentLoadedEventArgs(fetch.Result.Item1)));
+                OnUIThread(() => DOMContentLoaded?.Invoke(this, new WebViewControlDOMContentLoadedEventArgs(fetch.Result.Item1)));
             });
         }
 
@@ -84,9 +83,8 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
             }
 
             localPage = new Uri(LOCAL_CONTENT + relativePath);
-            var context = SynchronizationContext.Current;
-            OnUIThread(context, () => DOMContentLoaded?.Invoke(this, new WebViewControlDOMContentLoadedEventArgs(localPage)));
-            new Thread(() => ReadPageConsole(context)) { IsBackground = true, Name = "Page console" }.Start();
+            OnUIThread(() => DOMContentLoaded?.Invoke(this, new WebViewControlDOMContentLoadedEventArgs(localPage)));
+            new Thread(ReadPageConsole) { IsBackground = true, Name = "Page console" }.Start();
         }
 
         public Task<string> InvokeScriptAsync(string scriptName, params string[] arguments)
@@ -105,7 +103,7 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
             return Task.FromResult(string.Empty);
         }
 
-        private void ReadPageConsole(SynchronizationContext context)
+        private void ReadPageConsole()
         {
             string line;
             while ((line = PageConsoleInput.ReadLine()) != null)
@@ -119,15 +117,15 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
                 if (message.StartsWith(OPEN_WINDOW, StringComparison.Ordinal))
                 {
                     var target = Uri.TryCreate(message.Substring(OPEN_WINDOW.Length).Trim(), UriKind.RelativeOrAbsolute, out var uri) ? uri : null;
-                    OnUIThread(context, () => NewWindowRequested?.Invoke(this, new WebViewControlNewWindowRequestedEventArgs(target)));
+                    OnUIThread(() => NewWindowRequested?.Invoke(this, new WebViewControlNewWindowRequestedEventArgs(target)));
                 }
                 else
                 {
-                    OnUIThread(context, () => ScriptNotify?.Invoke(this, new WebViewControlScriptNotifyEventArgs(localPage, message)));
+                    OnUIThread(() => ScriptNotify?.Invoke(this, new WebViewControlScriptNotifyEventArgs(localPage, message)));
                 }
             }
 
-            OnUIThread(context, () => FindForm()?.Close());
+            OnUIThread(() => FindForm()?.Close());
         }
 
         private async Task<Tuple<Uri, string>> FetchAsync(Uri uri, CancellationToken cancellation)
@@ -153,13 +151,14 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
             throw new WebException("Too many redirects: " + uri);
         }
 
-        private static void OnUIThread(SynchronizationContext context, Action action)
+        /// <summary>Raises on the thread that owns the control, as the real control raises its events.</summary>
+        private void OnUIThread(Action action)
         {
-            if (context != null)
+            if (IsHandleCreated && !IsDisposed)
             {
-                context.Post(_ => action(), null);
+                BeginInvoke(action);
             }
-            else
+            else if (!IsDisposed)
             {
                 action();
             }

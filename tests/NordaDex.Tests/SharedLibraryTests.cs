@@ -246,12 +246,11 @@ namespace NordaDex.Tests
             ServiceLocator.SetContainerProvider(() => container);
             try
             {
-                using (var form = new ProbeForm())
-                {
-                    Assert.Same(form, ProbePresenter.Last.View);
-                    Assert.Same(container.GetInstance<IHttpClient>(), ProbePresenter.Last.HttpClient);
-                    Assert.NotNull(form.Icon);
-                }
+                var form = Ui.Run(() => new ProbeForm());
+                Assert.Same(form, ProbePresenter.Last.View);
+                Assert.Same(container.GetInstance<IHttpClient>(), ProbePresenter.Last.HttpClient);
+                Assert.NotNull(form.Icon);
+                Ui.Run(() => { form.Dispose(); return true; });
             }
             finally
             {
