@@ -97,6 +97,9 @@ install_clients() {
     sign other "$STATE/installers/OtherSetup.exe"
     sign other "$STATE/clients/Battle.net/Battle.net.exe"
     registry 'HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Battle.net' InstallLocation "$STATE/clients/Battle.net"
+    sign other "$STATE/clients/Steam/steam.exe"
+    mkdir -p "$STATE/clients/Steam/steamapps"
+    registry 'HKEY_LOCAL_MACHINE\Software\Valve\Steam' InstallPath "$STATE/clients/Steam"
     package Microsoft.GamingApp_2411.1001.22.0_x64__8wekyb3d8bbwe Xbox XboxPcApp.exe msgamingapp
 }
 

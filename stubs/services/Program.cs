@@ -30,6 +30,7 @@ Metrics.Map(app, store);
 Upgrade.Map(app, store);
 BattleNet.Map(app, store);
 Xbox.Map(app, store);
+Steam.Map(app, store);
 
 app.Run();
 
