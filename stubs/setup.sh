@@ -68,7 +68,7 @@ sign() {
 registry() {
     local script
     script="$(mktemp --suffix=.cs)"
-    printf 'Microsoft.Win32.Registry.SetValue(@"%s", @"%s", @"%s");\n' "$1" "$2" "$3" > "$script"
+    printf 'Microsoft.Win32.Registry.SetValue(@"%s", @"%s", @"%s");\n' "$1" "$2" "${3//\"/\"\"}" > "$script"
     csharp "$script"
     rm -f "$script"
 }
@@ -100,6 +100,11 @@ install_clients() {
     sign other "$STATE/clients/Steam/steam.exe"
     mkdir -p "$STATE/clients/Steam/steamapps"
     registry 'HKEY_LOCAL_MACHINE\Software\Valve\Steam' InstallPath "$STATE/clients/Steam"
+    local epic="$STATE/clients/Epic Games/Launcher/Portal/Binaries/Win32/EpicGamesLauncher.exe"
+    sign other "$epic"
+    mkdir -p "$STATE/clients/Epic/Data/Manifests"
+    registry 'HKEY_LOCAL_MACHINE\SOFTWARE\Classes\com.epicgames.launcher\shell\open\command' '' "\"$epic\" %1"
+    registry 'HKEY_LOCAL_MACHINE\SOFTWARE\Epic Games\EpicGamesLauncher' AppDataPath "$STATE/clients/Epic/Data"
     package Microsoft.GamingApp_2411.1001.22.0_x64__8wekyb3d8bbwe Xbox XboxPcApp.exe msgamingapp
 }
 

@@ -31,6 +31,7 @@ Upgrade.Map(app, store);
 BattleNet.Map(app, store);
 Xbox.Map(app, store);
 Steam.Map(app, store);
+Epic.Map(app, store);
 
 app.Run();
 
