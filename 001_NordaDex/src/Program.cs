@@ -95,9 +95,9 @@ namespace NordaDex
             var isOwned = false;
             // Asks for initial ownership; isOwned comes back false when another process already
             // holds a mutex of this name, which is built from "NordaDex-" and the current
-            // identity's AccountDomainSid.
+            // identity's account domain name.
             mutex = new System.Threading.Mutex(true,
-                string.Format("NordaDex-{0}", System.Security.Principal.WindowsIdentity.GetCurrent().User.AccountDomainSid),
+                string.Format("NordaDex-{0}", Environment.UserDomainName),
                 out isOwned);
             if (!isOwned)
             {

@@ -4,7 +4,8 @@
  * - Navigate(url) fetches the page over HTTPS (following redirects, keeping cookies) and raises
  *   DOMContentLoaded on the UI thread with the final address; InvokeScriptAsync("eval",
  *   "document.documentElement.outerHTML") then gives that page's text. Stop ends a fetch.
- * - NavigateToLocal(path) checks that the file exists beside the exe, takes the
+ * - NavigateToLocal(path) checks that the file exists beside the exe (the assembly of the form
+ *   that hosts the control), takes the
  *   ms-local-stream:// address of the local page and becomes the page console: each line of
  *   standard input is raised as ScriptNotify (what the page's window.external.notify would send),
  *   a line "window.open <url>" as NewWindowRequested, and each InvokeScriptAsync(name, args) is
@@ -76,7 +77,8 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
 
         public void NavigateToLocal(string relativePath)
         {
-            var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath.TrimStart('/'));
+            var exe = (FindForm()?.GetType() ?? typeof(WebView)).Assembly.Location;
+            var file = Path.Combine(Path.GetDirectoryName(exe), relativePath.TrimStart('/'));
             if (!File.Exists(file))
             {
                 throw new FileNotFoundException("The local page is not beside the exe.", file);

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using NordaDex.Common.Ioc;
@@ -98,20 +97,6 @@ namespace NordaDex.Tests
         public static void Remove(string name)
         {
             RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).DeleteSubKeyTree(Path + name, false);
-        }
-    }
-
-    internal static class Tasks
-    {
-        /// <summary>The task's result, failing the test after thirty seconds.</summary>
-        public static T Within<T>(Task<T> task)
-        {
-            if (!task.Wait(TimeSpan.FromSeconds(30)))
-            {
-                throw new TimeoutException();
-            }
-
-            return task.Result;
         }
     }
 }

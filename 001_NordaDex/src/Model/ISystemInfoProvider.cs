@@ -1,4 +1,3 @@
-using NordaDex.Core.Model;
 using System;
 
 namespace NordaDex.Model
