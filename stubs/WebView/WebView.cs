@@ -16,6 +16,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -29,11 +30,11 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
         private const string LOCAL_CONTENT = "ms-local-stream://Microsoft.Win32WebViewHost_cw5n1h2txyewy_4c6f63616c436f6e74656e74";
         private const string OPEN_WINDOW = "window.open ";
 
-        /// <summary>Where the page console reads the page's messages; standard input by default.</summary>
-        public static TextReader PageConsoleInput { get; set; } = Console.In;
+        /// <summary>Where the page console reads the page's messages; standard input (UTF-8) by default.</summary>
+        public static TextReader PageConsoleInput { get; set; } = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
 
-        /// <summary>Where the page console writes the script calls; standard output by default.</summary>
-        public static TextWriter PageConsoleOutput { get; set; } = Console.Out;
+        /// <summary>Where the page console writes the script calls; standard output (UTF-8) by default.</summary>
+        public static TextWriter PageConsoleOutput { get; set; } = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false));
 
         private readonly CookieContainer cookies = new CookieContainer();
         private CancellationTokenSource navigation;
