@@ -78,6 +78,8 @@ package() {
     local folder="$PACKAGES/$1"
     mkdir -p "$folder/Assets"
     cp "$CLIENT" "$folder/$3"
+    # Store packages carry their signature file.
+    : > "$folder/AppxSignature.p7x"
     # A 1x1 PNG as the package logo.
     base64 -d > "$folder/Assets/StoreLogo.png" <<<'iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=='
     local extension=""
@@ -144,6 +146,5 @@ down() {
 case "${1:-}" in
     up) up ;;
     down) down ;;
-    prepare) prepare ;;
-    *) echo "usage: $0 up|down|prepare" >&2; exit 2 ;;
+    *) echo "usage: $0 up|down" >&2; exit 2 ;;
 esac

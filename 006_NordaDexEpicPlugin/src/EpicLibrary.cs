@@ -139,7 +139,7 @@ namespace NordaDex.EpicPlugin
                 Id = app.AppName,
                 Name = app.Title,
                 LibraryName = Name,
-                Owned = true,
+                Owned = app.Owned,
                 Playtime = playTime?.TotalTime,
                 Status = GameStatusType.UnInstall
             };

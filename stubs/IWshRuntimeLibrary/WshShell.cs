@@ -12,8 +12,6 @@ namespace IWshRuntimeLibrary
 {
     public interface IWshShortcut
     {
-        string FullName { get; }
-
         string TargetPath { get; }
 
         string WorkingDirectory { get; }
@@ -41,7 +39,6 @@ namespace IWshRuntimeLibrary
 
         public WshShortcut(string path)
         {
-            FullName = path;
             TargetPath = WorkingDirectory = Arguments = string.Empty;
             IconLocation = ",0";
             if (!File.Exists(path))
@@ -82,8 +79,6 @@ namespace IWshRuntimeLibrary
                 TargetPath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), relativePath));
             }
         }
-
-        public string FullName { get; }
 
         public string TargetPath { get; }
 

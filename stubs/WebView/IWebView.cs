@@ -10,17 +10,11 @@ namespace Microsoft.Toolkit.Win32.UI.Controls
 {
     public interface IWebView
     {
-        event EventHandler<WebViewControlDOMContentLoadedEventArgs> DOMContentLoaded;
-
         event EventHandler<WebViewControlScriptNotifyEventArgs> ScriptNotify;
 
         event EventHandler<WebViewControlNewWindowRequestedEventArgs> NewWindowRequested;
 
-        void Navigate(string source);
-
         void NavigateToLocal(string relativePath);
-
-        void Stop();
 
         Task<string> InvokeScriptAsync(string scriptName, params string[] arguments);
     }

@@ -2,7 +2,8 @@
  * Stand-in for WinRT's package store (Windows.Management.Deployment, Windows.ApplicationModel):
  * the installed packages are the folders under one package root, named as WindowsApps folders are
  * (Name_Version_Arch_ResourceId_PublisherId, family name Name_PublisherId), each with an
- * AppxManifest.xml that gives the display name, logo, executable and the protocols it handles. The
+ * AppxManifest.xml that gives the display name, logo, executable and the protocols it handles, and
+ * an AppxSignature.p7x when it was signed for the store. The
  * root is the NORDADEX_PACKAGE_ROOT setting, by default WindowsApps under the user's data folder.
  * An app list entry's launch starts the package's executable.
  */
@@ -84,7 +85,10 @@ namespace Windows.ApplicationModel
 
         public bool IsResourcePackage { get; private set; }
 
-        public PackageSignatureKind SignatureKind => PackageSignatureKind.Store;
+        /// <summary>Store for a package that carries its signature (AppxSignature.p7x), Developer for one registered unsigned.</summary>
+        public PackageSignatureKind SignatureKind => File.Exists(Path.Combine(InstalledLocation.Path, "AppxSignature.p7x"))
+            ? PackageSignatureKind.Store
+            : PackageSignatureKind.Developer;
 
         internal string Executable { get; private set; }
 

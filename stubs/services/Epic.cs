@@ -104,13 +104,7 @@ namespace StandIn
                     ["namespace"] = (string)item["namespace"],
                     ["catalogItemId"] = (string)item["catalogItemId"],
                     ["appName"] = (string)item["appName"],
-                    ["country"] = "US",
-                    ["platform"] = new JsonArray("Windows"),
-                    ["productId"] = (string)item["namespace"],
-                    ["sandboxName"] = (string)item["title"],
-                    ["sandboxType"] = "PUBLIC",
-                    ["recordType"] = "APPLICATION",
-                    ["acquisitionDate"] = "2021-01-01T00:00:00.000Z"
+                    ["sandboxName"] = (string)item["title"]
                 });
                 return Results.Json(new JsonObject
                 {

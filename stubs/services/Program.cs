@@ -44,8 +44,6 @@ namespace StandIn
     {
         private readonly object gate = new();
 
-        public string Root => root;
-
         public JsonNode Data => JsonNode.Parse(File.ReadAllText(Path.Combine(root, "data.json")));
 
         public string PathOf(string name) => Path.Combine(root, name);

@@ -32,7 +32,6 @@ namespace NordaDex.Tests
             registry.Write(RegistryHive.LocalMachine, Root, "log", true);
             registry.Write(RegistryHive.LocalMachine, Root, "logseverity", 0);
             registry.Write(RegistryHive.CurrentUser, Root, "metrics", true);
-            StartedAt = DateTime.Now;
             TelemetryBefore = StandIns.Telemetry().Count;
             process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(StandIns.RepositoryRoot, "001_NordaDex/bin/Debug/NordaDex.exe")}\"")
             {
@@ -60,8 +59,6 @@ namespace NordaDex.Tests
         }
 
         public string WorkingFolder { get; }
-
-        public DateTime StartedAt { get; }
 
         public int TelemetryBefore { get; }
 

@@ -114,6 +114,7 @@ namespace NordaDex.Tests
             var folder = Path.Combine(Root, $"{name.Split('_')[0]}_{version}_x64__{name.Split('_')[1]}");
             Directory.CreateDirectory(Path.Combine(folder, "Assets"));
             File.Copy(Path.Combine(StandIns.RepositoryRoot, "stubs/clients/bin/Debug/StandInClient.exe"), Path.Combine(folder, executable), true);
+            File.WriteAllBytes(Path.Combine(folder, "AppxSignature.p7x"), new byte[0]);
             File.Copy(Path.Combine(Directory.GetDirectories(Root, "Microsoft.GamingApp_*")[0], "Assets", "StoreLogo.png"), Path.Combine(folder, "Assets", "StoreLogo.png"), true);
             File.WriteAllText(Path.Combine(folder, "AppxManifest.xml"),
                 "<Package xmlns=\"http://schemas.microsoft.com/appx/manifest/foundation/windows10\">" +
