@@ -26,7 +26,7 @@ namespace Windows.Management.Deployment
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WindowsApps");
 
         /// <summary>
-        /// The current user's packages for an empty security id; this machine has no other users'.
+        /// The current user's packages for an empty security id; Linux keeps no other users' packages.
         /// </summary>
         public IEnumerable<Package> FindPackagesForUser(string userSecurityId)
         {
