@@ -31,10 +31,10 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
         private const string OPEN_WINDOW = "window.open ";
 
         /// <summary>Where the page console reads the page's messages; standard input (UTF-8) by default.</summary>
-        public static TextReader PageConsoleInput { get; set; } = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
+        private static readonly TextReader PageConsoleInput = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
 
         /// <summary>Where the page console writes the script calls; standard output (UTF-8) by default.</summary>
-        public static TextWriter PageConsoleOutput { get; set; } = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false));
+        private static readonly TextWriter PageConsoleOutput = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false));
 
         private readonly CookieContainer cookies = new CookieContainer();
         private CancellationTokenSource navigation;

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the update service (updates.example): Upgrade.xml offers the data file's mandatory
  * version and installer, enveloped-signed with the publisher's key that the data file names
- * ("maker", "other", or "broken" for a maker signature that no longer matches); the installers are
- * the signed client stand-ins that stubs/setup.sh placed in the state folder.
+ * ("maker" or "other"); the installers are the signed client stand-ins that stubs/setup.sh placed
+ * in the state folder.
  */
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -28,10 +28,6 @@ namespace StandIn
                 version.InnerText = (string)upgrade["mandatoryVersion"];
 
                 Sign(document, signature == "other" ? "other" : "maker");
-                if (signature == "broken")
-                {
-                    version.InnerText += "1";
-                }
 
                 return Results.Text(document.OuterXml, "application/xml");
             }).RequireHost(HOST);

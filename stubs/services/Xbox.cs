@@ -107,7 +107,6 @@ namespace StandIn
                     new JsonObject { ["url"] = $"https://store-images.example/{pfn}/screenshot.png", ["type"] = "Screenshot" });
                 var title = new JsonObject
                 {
-                    ["titleId"] = Math.Abs(pfn.GetHashCode()).ToString(),
                     ["pfn"] = pfn,
                     ["name"] = (string)entry["name"],
                     ["type"] = (string)entry["type"] ?? "Game",

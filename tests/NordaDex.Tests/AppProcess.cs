@@ -91,6 +91,9 @@ namespace NordaDex.Tests
             return line == null ? null : Arguments(line);
         }
 
+        /// <summary>Whether the program ends by itself within the wait.</summary>
+        public bool Exited(int seconds) => process.WaitForExit(seconds * 1000);
+
         /// <summary>The page's end: the window closes and the program ends.</summary>
         public bool Close()
         {

@@ -190,12 +190,20 @@ namespace NordaDex.Tests
         }
 
         [Fact]
-        public void The_upgrade_check_offers_the_signed_version()
+        public void The_mandatory_upgrade_starts_the_signed_installer_and_ends_the_program()
         {
-            var info = app.Result<NordaDex.UpgradeLibrary.UpgradeInfo>("GetAppUpgradeInfo");
-            Assert.Equal((true, "99.1.0.0"), (info.Mandatory.HasUpgrade, info.Mandatory.Version));
-            Assert.True(app.Result<bool>("AppUpgrade", new { mandatory = false }));
-            Assert.True(app.Result<bool>("IsNetworkConnected"));
+            var installer = StandIns.LocalData("Evritra", "NordaDex", "Installer");
+            var before = Log(installer).Length;
+            using (var upgrading = new AppProcess())
+            {
+                var info = upgrading.Result<NordaDex.UpgradeLibrary.UpgradeInfo>("GetAppUpgradeInfo");
+                Assert.Equal((true, "99.1.0.0"), (info.Mandatory.HasUpgrade, info.Mandatory.Version));
+                upgrading.Send(Newtonsoft.Json.JsonConvert.SerializeObject(new { id = 0, name = "AppUpgrade", param = new { mandatory = true } }));
+
+                Assert.True(upgrading.Exited(20));
+            }
+
+            Assert.True(StandIns.WaitFor(() => Log(installer).Skip(before).Contains("NordaDexSetup.exe /silent")));
         }
 
         [Fact]

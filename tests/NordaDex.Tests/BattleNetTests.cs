@@ -46,6 +46,7 @@ namespace NordaDex.Tests
             var info = await library.GetInfoAsync();
             Assert.Equal(("battle", true, false, "US"), (info.LibraryName, info.IsInstalled, info.IsConnected, info.Region));
 
+            var requests = StandIns.Lines("services/requests.log").Count;
             await library.ConnectAsync(new System.Collections.Generic.Dictionary<string, object> { { "region", "EU" } });
 
             var code = (string)Newtonsoft.Json.Linq.JObject.Parse(StandIns.Lines("services/tokens.jsonl").Last(line => line.Contains("\"battle-code\"")))["token"];
@@ -54,7 +55,7 @@ namespace NordaDex.Tests
             Assert.Equal("EU", info.Region);
             var stored = await container.GetInstance<Core.Storage.IDataProtectionStorage>().ReadAsync<BattleNetAccountInfo>("BattleNetUser");
             Assert.Equal((code, "EU"), (stored.AccessCode, stored.Region));
-            Assert.Contains(StandIns.Lines("services/requests.log"), line => line.StartsWith("GET account.battle.net/api/logout"));
+            Assert.True(StandIns.WaitFor(() => StandIns.Lines("services/requests.log").Skip(requests).Any(line => line.StartsWith("GET account.battle.net/api/logout"))));
 
             Assert.Equal(17, (await library.GetLatestGamesAsync()).GamesMetadata.Count());
             await library.DisconnectAsync();

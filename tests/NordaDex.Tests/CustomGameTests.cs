@@ -68,6 +68,9 @@ namespace NordaDex.Tests
             ShellLink.Write(Path.Combine(root, "Programs", "Readme" + suffix + ".lnk"), Path.Combine(root, "games", "readme.txt"));
             ShellLink.Write(Path.Combine(root, "Programs", "Gone" + suffix + ".lnk"), Path.Combine(root, "games", "gone.exe"));
             packages.Add(Packages.Add("Contoso.Racing_8wekyb3d8bbwe", "1.0.0.0", "Racing" + suffix, "Racing.exe"));
+            // Without AppxSignature.p7x a package is developer-signed, and only store-signed packages are listed.
+            packages.Add(Packages.Add("Fabrikam.Loose_8wekyb3d8bbwe", "1.0.0.0", "Loose" + suffix, "Loose.exe"));
+            File.Delete(Path.Combine(packages.Last(), "AppxSignature.p7x"));
 
             var list = await library.GetInstalledAppsAsync();
             var apps = list.GamesMetadata.Where(g => g.Name.EndsWith(suffix) || g.Name.Contains(suffix + " ")).ToList();
@@ -78,6 +81,7 @@ namespace NordaDex.Tests
             Assert.All(apps, g => Assert.True(g.Icon?.StartsWith("data:image/png;base64, "), g.Name));
             Assert.Contains(list.GamesMetadata, g => g.Name == "Xbox");
             Assert.Equal("Contoso.Racing_8wekyb3d8bbwe", apps.Single(g => g.Name == "Racing" + suffix).Id);
+            Assert.DoesNotContain(list.GamesMetadata, g => g.Name == "Loose" + suffix);
         }
 
         [Fact]

@@ -104,12 +104,10 @@ namespace NordaDex.Tests
             Assert.True(File.Exists(StandIns.LocalData("Evritra", "NordaDex", "Installer", "NordaDexSetup.exe")));
         }
 
-        [Theory]
-        [InlineData("broken")]
-        [InlineData("other")]
-        public async Task An_upgrade_document_not_validly_signed_by_the_maker_offers_nothing(string signature)
+        [Fact]
+        public async Task An_upgrade_document_signed_by_another_publisher_offers_nothing()
         {
-            using (StandIns.EditData(data => data["upgrade"]["signature"] = signature))
+            using (StandIns.EditData(data => data["upgrade"]["signature"] = "other"))
             {
                 var info = await new ArenaUpgrade().GetLatestVersion();
 

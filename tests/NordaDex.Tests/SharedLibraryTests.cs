@@ -249,7 +249,8 @@ namespace NordaDex.Tests
                 var form = Ui.Run(() => new ProbeForm());
                 Assert.Same(form, ProbePresenter.Last.View);
                 Assert.Same(container.GetInstance<IHttpClient>(), ProbePresenter.Last.HttpClient);
-                Assert.NotNull(form.Icon);
+                // MvpForm.resx sets a blank icon; Mono's default form icon is opaque.
+                Assert.Equal(0, form.Icon.ToBitmap().GetPixel(8, 8).A);
                 Ui.Run(() => { form.Dispose(); return true; });
             }
             finally

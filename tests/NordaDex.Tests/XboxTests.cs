@@ -49,11 +49,12 @@ namespace NordaDex.Tests
             var info = await library.GetInfoAsync();
             Assert.Equal(("xbox", true, false), (info.LibraryName, info.IsInstalled, info.IsConnected));
 
+            var requests = StandIns.Lines("services/requests.log").Count;
             await library.ConnectAsync(new Dictionary<string, object>());
 
             Assert.True(await library.IsConnectedAsync());
             Assert.NotEmpty(await container.GetInstance<IDataProtectionStorage>().ReadAsync<string>("NordaDex.Xbox"));
-            Assert.Contains(StandIns.Lines("services/requests.log"), line => line.StartsWith("GET login.live.com/login.srf"));
+            Assert.True(StandIns.WaitFor(() => StandIns.Lines("services/requests.log").Skip(requests).Any(line => line.StartsWith("GET login.live.com/login.srf"))));
 
             await library.DisconnectAsync();
             Assert.False(await library.IsConnectedAsync());
