@@ -30,10 +30,10 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
         private const string LOCAL_CONTENT = "ms-local-stream://Microsoft.Win32WebViewHost_cw5n1h2txyewy_4c6f63616c436f6e74656e74";
         private const string OPEN_WINDOW = "window.open ";
 
-        /// <summary>Where the page console reads the page's messages; standard input (UTF-8) by default.</summary>
+        /// <summary>Where the page console reads the page's messages: standard input, as UTF-8.</summary>
         private static readonly TextReader PageConsoleInput = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
 
-        /// <summary>Where the page console writes the script calls; standard output (UTF-8) by default.</summary>
+        /// <summary>Where the page console writes the script calls: standard output, as UTF-8.</summary>
         private static readonly TextWriter PageConsoleOutput = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false));
 
         private readonly CookieContainer cookies = new CookieContainer();
