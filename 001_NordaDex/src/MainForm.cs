@@ -78,18 +78,18 @@ namespace NordaDex
             this.InitWebview?.Invoke(this.webView);
 
             //if the bottom of form is outside the working area, move it up to fit on the screen
-            if (this.Bottom > Screen.PrimaryScreen.WorkingArea.Height)
+            if (this.Bottom > Screen.PrimaryScreen.WorkingArea.Bottom)
             {
-                // Example: working area height 1040, Top 500 and height 672 give Bottom 1172, so
+                // Example: working area from 0 to 1040, Top 500 and height 672 give Bottom 1172, so
                 // Top becomes max(0, 500 - 1172 + 1040) = 368 and the bottom edge lands at 1040; a
-                // form taller than the working area is pinned at 0.
-                this.Top = Math.Max(0, this.Top - this.Bottom + Screen.PrimaryScreen.WorkingArea.Height);
+                // form taller than the working area is pinned at the working area's top.
+                this.Top = Math.Max(Screen.PrimaryScreen.WorkingArea.Top, this.Top - this.Bottom + Screen.PrimaryScreen.WorkingArea.Bottom);
             }
 
             //if the right of form is outside the working area, move it left to fit on the screen
-            if (this.Right > Screen.PrimaryScreen.WorkingArea.Width)
+            if (this.Right > Screen.PrimaryScreen.WorkingArea.Right)
             {
-                this.Left = Math.Max(0, this.Left - this.Right + Screen.PrimaryScreen.WorkingArea.Width);
+                this.Left = Math.Max(Screen.PrimaryScreen.WorkingArea.Left, this.Left - this.Right + Screen.PrimaryScreen.WorkingArea.Right);
             }
         }
         private void OnMainFormSizeChanged(object sender, System.EventArgs e)

@@ -1,9 +1,10 @@
 /*
  * Builds the presenter named on a view's class by reflection, filling each constructor argument
  * with either the view or a service from the shared locator. Views without the attribute get no
- * presenter.
+ * presenter; a binding that fails is logged and leaves the view without one.
  */
 using NordaDex.Core.Ioc;
+using NordaDex.Core.Logging;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -51,8 +52,9 @@ namespace NordaDex.Forms.Mvp
 
                 presenter = constructor.Invoke(arguments);
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Exception("Cannot bind the presenter of " + view.GetType().Name, ex);
             }
         }
     }

@@ -296,7 +296,10 @@ namespace NordaDex.Metrics
 				backgroundTransmitter.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWorker_RunWorkerCompleted);
 
 				// very important to open and close the thread in the receiving function.
-				_threadPool.Add(backgroundTransmitter);
+				lock (_threadPool)
+				{
+					_threadPool.Add(backgroundTransmitter);
+				}
 
 				// Now start the worker
 				backgroundTransmitter.RunWorkerAsync(parms);
@@ -316,7 +319,10 @@ namespace NordaDex.Metrics
 					if (sender is BackgroundWorker theThread)
 					{
 						// removed the Background Worker that completed
-						_threadPool.Remove(theThread);
+						lock (_threadPool)
+						{
+							_threadPool.Remove(theThread);
+						}
 					}
 				}
 			}
@@ -355,8 +361,9 @@ namespace NordaDex.Metrics
 					Logger.Log(LogSeverity.Error, "Parameters passed to worker thread were not created properly");
 				}
 			}
-			catch 
+			catch (Exception ex)
 			{
+				Logger.Log(LogSeverity.Error, "Exception occurred in " + ex.Source + ": " + ex.Message);
 			}
 			return status;
 		}
@@ -864,7 +871,7 @@ namespace NordaDex.Metrics
 					}
 				}
 
-				theVersion = currentMajorVersionNumber + "." + currentMinorVersionNumber + "." + currentBuildNumbervalue;
+				theVersion = currentMajorVersionNumber + "." + currentMinorVersionNumber + "." + currentBuildNumber;
 			}
 			catch (Exception ex)
 			{

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using NordaDex.Common.Ioc;
@@ -57,6 +58,48 @@ namespace NordaDex.Tests
             Assert.Same(consumer.Preferred, container.GetInstance<IRegistry>("x64"));
             Assert.Same(consumer, container.GetService(typeof(Consumer)));
             Assert.Throws<ArgumentException>(() => container.Register<IRegistry, Registry32>("x86"));
+        }
+
+        public class Gate
+        {
+            public static readonly ManualResetEventSlim Entered = new ManualResetEventSlim();
+            public static Thread Resolver;
+            public static volatile bool Resolving;
+
+            /// <summary>Built while its thread holds the container; goes on once the other thread waits for it.</summary>
+            public Gate()
+            {
+                Entered.Set();
+                SpinWait.SpinUntil(() => Resolving && (Resolver.ThreadState & ThreadState.WaitSleepJoin) != 0, 5000);
+            }
+        }
+
+        public class Outer
+        {
+            public Outer(Gate gate, IEnumerable<IRegistry> all)
+            {
+            }
+        }
+
+        [Fact]
+        public void Container_resolves_every_instance_while_another_thread_builds_a_service_that_takes_them()
+        {
+            var container = new SimpleContainer();
+            container.Register<IRegistry, Registry32>("x86");
+            container.Register<Gate, Gate>();
+            container.Register<Outer, Outer>();
+            Gate.Resolver = new Thread(() =>
+            {
+                Gate.Entered.Wait();
+                Gate.Resolving = true;
+                container.GetAllInstances<IRegistry>();
+            }) { IsBackground = true };
+            Gate.Resolver.Start();
+
+            var outer = Task.Run(() => container.GetInstance<Outer>());
+
+            Assert.True(outer.Wait(15000));
+            Assert.True(Gate.Resolver.Join(15000));
         }
 
         [Fact]
@@ -238,14 +281,33 @@ namespace NordaDex.Tests
         {
         }
 
+        public class UnboundPresenter
+        {
+            public UnboundPresenter(IProbeView view, IRegistry registry)
+            {
+            }
+        }
+
+        [PresenterBinding(typeof(UnboundPresenter))]
+        public class UnboundForm : MvpForm, IProbeView
+        {
+        }
+
         [Fact]
         public void MvpForm_binds_its_presenter_to_the_view_and_located_services()
         {
             var container = new SimpleContainer();
             container.Register<IHttpClient, NordaDex.Common.Http.CustomHttpClient>();
+            container.Register<IFileLoggerConfiguration, LoggerConfiguration>();
+            container.Register<ILogger, TextFileLogger>();
             ServiceLocator.SetContainerProvider(() => container);
+            Logger.Initialize();
             try
             {
+                // A presenter whose service is not registered leaves the form unbound, and the log says so.
+                Ui.Run(() => { new UnboundForm().Dispose(); return true; });
+                Assert.Contains("Cannot bind the presenter of UnboundForm", File.ReadAllText(string.Format(container.GetInstance<IFileLoggerConfiguration>().FileNameBase, 1)));
+
                 var form = Ui.Run(() => new ProbeForm());
                 Assert.Same(form, ProbePresenter.Last.View);
                 Assert.Same(container.GetInstance<IHttpClient>(), ProbePresenter.Last.HttpClient);

@@ -104,6 +104,8 @@ namespace NordaDex.Tests
         [Fact]
         public async Task Launch_and_install_go_to_the_steam_client()
         {
+            // Installing may be the library's first call: it loads the (empty) cache itself.
+            Assert.Equal(GameLibraryExceptionType.CannotFoundGame, (await Assert.ThrowsAsync<GameLibraryException>(() => library.InstallGameAsync("620"))).Reason);
             await container.GetInstance<ISteamAccount>().SetAccountInfoAsync("<script>g_steamID = \"76561198000000001\";</script>");
             await library.GetLatestGamesAsync();
             var before = Launches().Length;
@@ -124,9 +126,14 @@ namespace NordaDex.Tests
         [Fact]
         public async Task Scan_reports_an_app_manifest_added_or_removed()
         {
-            await library.GetLatestGamesAsync();
             var changes = new List<GameInfo[]>();
             library.GamesChanged += games => changes.Add(games.ToArray());
+            // The first scan of a new library loads the cache itself and reports the installed games.
+            await library.ScanAsync();
+            Assert.Equal(new[] { "440", "999" }, changes.Single().Select(g => g.Id).OrderBy(id => id));
+            changes.Clear();
+
+            await library.GetLatestGamesAsync();
 
             Manifest(library2, "730", "Counter-Strike 2");
             await library.ScanAsync();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using NordaDex.Core.GameLibrary;
+using NordaDex.Core.Logging;
 
 namespace NordaDex.Model
 {
@@ -260,9 +261,16 @@ namespace NordaDex.Model
                 while (true)
                 {
                     await Task.Delay(MONITOR_INTERVAL);
-                    var scanJobs = libraries.Values.Select(async library => await library.ScanAsync()).ToList();
-                    scanJobs.Add(customGame.ScanAsync());
-                    await Task.WhenAll(scanJobs);
+                    try
+                    {
+                        var scanJobs = libraries.Values.Select(async library => await library.ScanAsync()).ToList();
+                        scanJobs.Add(customGame.ScanAsync());
+                        await Task.WhenAll(scanJobs);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Exception("Game libraries monitor has error", e);
+                    }
                 }
             });
         }

@@ -138,7 +138,7 @@ namespace NordaDex.Common.Device
                     }
                 }
 
-                if (IsIdeaPad(enclosureType, brandType))
+                if (IsIdeaPad(brandType, enclosureType))
                 {
                     parsedInfo.SerialNumber = serialString;
                 }

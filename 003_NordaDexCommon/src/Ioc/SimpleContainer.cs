@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace NordaDex.Common.Ioc
 {
@@ -115,7 +116,7 @@ namespace NordaDex.Common.Ioc
         {
             var serviceType = typeof(TService);
 
-            lock (factories)
+            lock (syncLock)
             {
                 if (factories.ContainsKey(serviceType))
                 {
@@ -132,7 +133,7 @@ namespace NordaDex.Common.Ioc
             {
                 if (instancesRegistry.ContainsKey(serviceType))
                 {
-                    return instancesRegistry[serviceType].Values.Select(i => (TService)i);
+                    return instancesRegistry[serviceType].Values.Select(i => (TService)i).ToList();
                 }
             }
             // A type with no cached instances yields an empty list, not null.
@@ -195,16 +196,18 @@ namespace NordaDex.Common.Ioc
                 try
                 {
                     // DynamicInvoke wraps any exception in a TargetInvocationException, including
-                    // an InjectionException from nested resolution. The catch rethrows the inner
-                    // exception so callers see its original type, and nothing is cached when
-                    // creation fails.
+                    // an InjectionException from nested resolution, and a constructor's exception
+                    // is wrapped once more by ConstructorInfo.Invoke. The catch rethrows the
+                    // innermost one with its stack so callers see its original type, and nothing
+                    // is cached when creation fails.
                     var value = factories[serviceType][key].DynamicInvoke(new object[] { key });
                     instancesRegistry[serviceType].Add(key, value);
                     return value;
                 }
-                catch (Exception ex)
+                catch (TargetInvocationException ex)
                 {
-                    throw ex.InnerException;
+                    ExceptionDispatchInfo.Capture((ex.InnerException as TargetInvocationException)?.InnerException ?? ex.InnerException).Throw();
+                    throw;
                 }
             }
         }

@@ -17,7 +17,7 @@ namespace NordaDex.Common.Logging
 
             var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constants.NORDADEX_SETTING_DIR, "Log");
 
-            var nowDateTime = DateTime.Now.ToString("yy-MM-dd_hh-mm-ss-fff", CultureInfo.InvariantCulture);
+            var nowDateTime = DateTime.Now.ToString("yy-MM-dd_HH-mm-ss-fff", CultureInfo.InvariantCulture);
 
             this.FileNameBase = Path.Combine(root, $"log_{nowDateTime}" + "_{0}.log");
 

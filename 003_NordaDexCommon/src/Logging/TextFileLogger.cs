@@ -32,7 +32,7 @@ namespace NordaDex.Common.Logging
 
                 var log = string.Format(loggerConfiguration.LogFormat, 
                     severity, 
-                    DateTime.Now.ToString("hh:mm:ss.fff"), 
+                    DateTime.Now.ToString("HH:mm:ss.fff"), 
                     message);
 
                 Write(log);

@@ -35,7 +35,7 @@ namespace NordaDex.Common.Registry
             {
                 using (var subkey = root?.OpenSubKey(path, true))
                 {
-                    if (subkey == null)
+                    if (subkey?.GetValue(name) == null)
                     {
                         return false;
                     }

@@ -242,7 +242,7 @@ namespace NordaDex.Core.GameLibrary
         }
 
         /// <summary>
-        /// Unlike the other entry points, this does not call LoadCacheAsync first.
+        /// Like the other entry points, this calls LoadCacheAsync first.
         /// </summary>
         public async Task<GameInfo> InstallGameAsync(string id)
         {
@@ -250,6 +250,8 @@ namespace NordaDex.Core.GameLibrary
             {
                 throw new GameLibraryException(GameLibraryExceptionType.LibraryNotInstaled);
             }
+
+            await this.LoadCacheAsync();
 
             try
             {
@@ -285,6 +287,8 @@ namespace NordaDex.Core.GameLibrary
         {
             try
             {
+                await this.LoadCacheAsync();
+
                 var installedGames = await this.GetInstalledGames();
 
                 try

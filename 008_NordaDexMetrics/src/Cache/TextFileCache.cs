@@ -142,6 +142,12 @@ namespace NordaDex.Metrics.Cache
             }
 
             var metrics = await GetMetricsAsync();
+            if (metrics == null && HasCache)
+            {
+                // The cache could not be read: keep it rather than clear what was not sent.
+                return;
+            }
+
             await ClearCacheAsync();
             await SaveMetricsAsync(metrics);
         }
