@@ -107,7 +107,7 @@ namespace NordaDex.CustomGamePlugin
 
         public async Task<GameInfo> AddGameByPathAsync(string path)
         {
-            if (!string.Equals(Path.GetExtension(path), ".exe"))
+            if (!string.Equals(Path.GetExtension(path), ".exe", StringComparison.OrdinalIgnoreCase))
             {
                 throw new GameLibraryException(GameLibraryExceptionType.InvalidFileType);
             }
@@ -274,13 +274,17 @@ namespace NordaDex.CustomGamePlugin
                         }
                         break;
                     case AppType.UWP:
+                        var packages = GetLocalUWPPackages();
+                        var package = packages.FirstOrDefault(p => p.Id.FamilyName == gameInfo.Id);
+                        if (package == null)
+                        {
+                            throw new GameLibraryException(GameLibraryExceptionType.LaunchGameFail);
+                        }
                         GameLaunching?.Invoke(async () =>
                         {
                             try
                             {
-                                var packages = GetLocalUWPPackages();
-                                var package = packages.FirstOrDefault(p => p.Id.FamilyName == gameInfo.Id);
-                                var appListEntries = await package?.GetAppListEntriesAsync();
+                                var appListEntries = await package.GetAppListEntriesAsync();
                                 var firstEntry = appListEntries.FirstOrDefault();
                                 await firstEntry?.LaunchAsync();
                             }
@@ -459,7 +463,7 @@ namespace NordaDex.CustomGamePlugin
                        // always skip the duplicated shortcut file
                        continue;
                    }
-                   if (Path.GetExtension(target) != ".exe")
+                   if (!string.Equals(Path.GetExtension(target), ".exe", StringComparison.OrdinalIgnoreCase))
                    {
                        continue;
                    }
@@ -536,8 +540,12 @@ namespace NordaDex.CustomGamePlugin
         private static string ImageToBase64(Icon imageIcon)
         {
             var converter = new ImageConverter();
-            var imgBytes = (byte[])converter.ConvertTo(imageIcon.ToBitmap(), typeof(byte[]));
-            return "data:image/png;base64, " + Convert.ToBase64String(imgBytes);
+            using (imageIcon)
+            using (var bitmap = imageIcon.ToBitmap())
+            {
+                var imgBytes = (byte[])converter.ConvertTo(bitmap, typeof(byte[]));
+                return "data:image/png;base64, " + Convert.ToBase64String(imgBytes);
+            }
         }
 
         private static Icon GetIconFromExeFile(string filePath)
@@ -555,7 +563,7 @@ namespace NordaDex.CustomGamePlugin
 
         private string GetFullExePath(string targetPath, string workingDir)
         {
-            if (Directory.Exists(workingDir))
+            if (!File.Exists(targetPath) && Directory.Exists(workingDir))
             {
                 return Path.Combine(workingDir, Path.GetFileName(targetPath));
             }
@@ -615,6 +623,12 @@ namespace NordaDex.CustomGamePlugin
 
         private static string ImageToBase64(string imagePath)
         {
+            // A logo kept only in scale-qualified files is not at the manifest's path.
+            if (!File.Exists(imagePath))
+            {
+                return null;
+            }
+
             return "data:image/png;base64, " + Convert.ToBase64String(File.ReadAllBytes(imagePath));
         }
 

@@ -200,7 +200,7 @@ namespace NordaDex.XboxPlugin
                 Logger.Exception($"Gat {Name} installed apps exception", ex);
             }
 
-            var installedMetadatas = appMetadatas
+            var installedMetadatas = (appMetadatas ?? Enumerable.Empty<GameMetadata>())
                 .Where(p => p.Type == "Game" && installedPackages.Select(q => q.Id.FamilyName).Contains(p.Id)).ToList();
 
             return installedMetadatas;
@@ -262,7 +262,7 @@ namespace NordaDex.XboxPlugin
 
                 foreach (var oldInfo in oldGames)
                 {
-                    var newInfo = newGames.FirstOrDefault(p => p.Id == oldInfo.Id);
+                    var newInfo = newGames.FirstOrDefault(p => p.Id.ToUpperInvariant() == oldInfo.Id.ToUpperInvariant());
                     if (newInfo == null)
                     {
                         oldInfo.Installed = false;
@@ -435,6 +435,12 @@ namespace NordaDex.XboxPlugin
 
         private static string ImageToBase64(string imagePath)
         {
+            // A logo kept only in scale-qualified files is not at the manifest's path.
+            if (!System.IO.File.Exists(imagePath))
+            {
+                return null;
+            }
+
             return "data:image/png;base64, " + Convert.ToBase64String(System.IO.File.ReadAllBytes(imagePath));
         }
 

@@ -64,22 +64,22 @@ namespace StandIn
             }
         }
 
-        /// <summary>A new token of that kind for the account, kept until it is consumed.</summary>
-        public string Issue(string kind, string account)
+        /// <summary>A new token of that kind for the account, kept until it is consumed or, when given, until it expires.</summary>
+        public string Issue(string kind, string account, DateTime? expires = null)
         {
             var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-            Log("tokens.jsonl", new JsonObject { ["kind"] = kind, ["token"] = token, ["account"] = account }.ToJsonString());
+            Log("tokens.jsonl", new JsonObject { ["kind"] = kind, ["token"] = token, ["account"] = account, ["expires"] = expires }.ToJsonString());
             return token;
         }
 
-        /// <summary>The account a live token of that kind was issued to, or null; consuming ends the token.</summary>
+        /// <summary>The account a live token of that kind was issued to, or null; consuming or expiry ends the token.</summary>
         public string Redeem(string kind, string token, bool consume)
         {
             lock (gate)
             {
                 var entries = Lines("tokens.jsonl").Select(line => JsonNode.Parse(line)).Where(e => (string)e["token"] == token).ToList();
                 var issued = entries.FirstOrDefault(e => (string)e["kind"] == kind);
-                if (string.IsNullOrEmpty(token) || issued == null || entries.Any(e => (bool?)e["consumed"] == true))
+                if (string.IsNullOrEmpty(token) || issued == null || entries.Any(e => (bool?)e["consumed"] == true) || (DateTime?)issued["expires"] < DateTime.UtcNow)
                 {
                     return null;
                 }

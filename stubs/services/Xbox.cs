@@ -1,7 +1,8 @@
 /*
  * Stand-in for Microsoft account sign-in (login.live.com) and the Xbox Live services the Xbox
- * plug-in calls: user and XSTS token exchange, title history and title details (titlehub), the
- * Game Pass inbox notice, the Game Pass product list (catalog.gamepass.com) and product details
+ * plug-in calls: user and XSTS token exchange (an XSTS token lasts the data file's
+ * authorizationSeconds), title history and title details (titlehub), the Game Pass inbox notice,
+ * the Game Pass product list (catalog.gamepass.com) and product details
  * (displaycatalog.mp.microsoft.com). Everything comes from the "xbox" part of the data file: the
  * account, its title history and Game Pass, and the catalog of titles.
  */
@@ -81,11 +82,13 @@ namespace StandIn
             {
                 var body = await Store.JsonBody(request);
                 var account = store.Redeem("xbl-user", (string)body?["Properties"]?["UserTokens"]?[0], false);
+                var notAfter = DateTime.UtcNow.AddSeconds((double)Xbox()["authorizationSeconds"]);
                 return account == null || (string)body["RelyingParty"] != "http://xboxlive.com"
                     ? Results.Unauthorized()
                     : Results.Json(new JsonObject
                     {
-                        ["Token"] = store.Issue("xsts", account),
+                        ["Token"] = store.Issue("xsts", account, notAfter),
+                        ["NotAfter"] = notAfter,
                         ["DisplayClaims"] = new JsonObject { ["xui"] = new JsonArray(new JsonObject { ["xid"] = (string)Xbox()["xuid"], ["uhs"] = Uhs(account) }) }
                     });
             }).RequireHost("xsts.auth.xboxlive.com");

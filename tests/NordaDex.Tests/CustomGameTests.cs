@@ -71,6 +71,9 @@ namespace NordaDex.Tests
             // Without AppxSignature.p7x a package is developer-signed, and only store-signed packages are listed.
             packages.Add(Packages.Add("Fabrikam.Loose_8wekyb3d8bbwe", "1.0.0.0", "Loose" + suffix, "Loose.exe"));
             File.Delete(Path.Combine(packages.Last(), "AppxSignature.p7x"));
+            // A package whose logo is there only in scale-qualified files is listed without an icon.
+            packages.Add(Packages.Add("Fabrikam.Scaled_8wekyb3d8bbwe", "1.0.0.0", suffix + "-Scaled", "Scaled.exe"));
+            File.Move(Path.Combine(packages.Last(), "Assets", "StoreLogo.png"), Path.Combine(packages.Last(), "Assets", "StoreLogo.scale-100.png"));
 
             var list = await library.GetInstalledAppsAsync();
             var apps = list.GamesMetadata.Where(g => g.Name.EndsWith(suffix) || g.Name.Contains(suffix + " ")).ToList();
@@ -82,6 +85,7 @@ namespace NordaDex.Tests
             Assert.Contains(list.GamesMetadata, g => g.Name == "Xbox");
             Assert.Equal("Contoso.Racing_8wekyb3d8bbwe", apps.Single(g => g.Name == "Racing" + suffix).Id);
             Assert.DoesNotContain(list.GamesMetadata, g => g.Name == "Loose" + suffix);
+            Assert.Null(list.GamesMetadata.Single(g => g.Name == suffix + "-Scaled").Icon);
         }
 
         [Fact]

@@ -99,6 +99,11 @@ namespace NordaDex.Tests
             {
                 Assert.Equal(GameLibraryExceptionType.InvalidResponse, (await library.GetLatestGamesAsync()).ErrorType);
             }
+
+            using (StandIns.EditData(data => data["steam"]["games"][1]["name"] = "Portal 2; Director's Cut"))
+            {
+                Assert.Contains((await library.GetLatestGamesAsync()).GamesMetadata, g => g.Name == "Portal 2; Director's Cut");
+            }
         }
 
         [Fact]

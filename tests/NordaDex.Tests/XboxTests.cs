@@ -25,13 +25,20 @@ namespace NordaDex.Tests
         public XboxTests()
         {
             Containers.ClearStorage("NordaDex.Xbox", "XboxCachedData", "XboxAppsCachedData", "XboxProductIds", "XboxGamePassCachedData");
-            container = Containers.Plugins();
-            container.Register<IXboxAccount, XboxAccount>();
-            container.Register<IGameLibrary, XboxLibrary>("xbox");
+            container = Session();
             library = container.GetInstance<IGameLibrary>("xbox");
             library.Connecting += Ui.Post;
             library.GameLaunching += action => action();
             library.GameInstalling += action => action();
+        }
+
+        /// <summary>A container of a new session, which knows only what protected storage keeps.</summary>
+        private static SimpleContainer Session()
+        {
+            var session = Containers.Plugins();
+            session.Register<IXboxAccount, XboxAccount>();
+            session.Register<IGameLibrary, XboxLibrary>("xbox");
+            return session;
         }
 
         public void Dispose() => packages.ForEach(folder => Directory.Delete(folder, true));
@@ -97,6 +104,27 @@ namespace NordaDex.Tests
         }
 
         [Fact]
+        public async Task A_game_cached_under_another_letter_case_is_installed_and_an_ended_authorization_is_renewed()
+        {
+            using (StandIns.EditData(data =>
+            {
+                data["xbox"]["catalog"][3]["pfn"] = Quest.ToLowerInvariant();
+                data["xbox"]["authorizationSeconds"] = 3;
+            }))
+            {
+                await library.ConnectAsync(new Dictionary<string, object>());
+                Assert.Equal(GameStatusType.Idle, (await library.GetLatestGamesAsync()).GamesMetadata.Single(g => g.Id == Quest.ToLowerInvariant()).Status);
+
+                AddPackage(Quest, "1.0.0.0", "Quest.exe");
+                System.Threading.Thread.Sleep(4000);
+                var list = await library.GetLatestGamesAsync();
+
+                Assert.Null(list.ErrorType);
+                Assert.Equal(GameStatusType.Installed, list.GamesMetadata.Single(g => g.Id == Quest.ToLowerInvariant()).Status);
+            }
+        }
+
+        [Fact]
         public async Task Launch_runs_the_installed_package_and_install_goes_to_the_xbox_app()
         {
             var racing = AddPackage(Racing, "1.2.3.4", "Racing.exe");
@@ -145,6 +173,13 @@ namespace NordaDex.Tests
             Assert.Equal(2, changes.Count);
             Assert.Equal((Puzzle, GameStatusType.Installed), (changes[0].Single().Id, changes[0].Single().Status.Value));
             Assert.Equal((Puzzle, GameStatusType.UnInstall), (changes[1].Single().Id, changes[1].Single().Status.Value));
+
+            // A new session's scan gets the details of a package installed meanwhile with the stored token alone.
+            var next = Session().GetInstance<IGameLibrary>("xbox");
+            next.GamesChanged += games => changes.Add(games.ToArray());
+            AddPackage(Racing, "1.2.3.4", "Racing.exe");
+            await next.ScanAsync();
+            Assert.Equal((Racing, GameStatusType.Installed), (changes[2].Single().Id, changes[2].Single().Status.Value));
         }
 
         [Fact]

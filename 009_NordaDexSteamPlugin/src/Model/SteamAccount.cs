@@ -5,6 +5,7 @@ using NordaDex.Core.Storage;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -117,7 +118,8 @@ namespace NordaDex.SteamPlugin.Model
 
                         if (end != -1)
                         {
-                            var jsonResult = JsonConvert.DeserializeObject<List<SteamAppInfo>>(page.Substring(contentStart, end - contentStart));
+                            // The array is read up to its own closing bracket, since a game's name may hold a semicolon.
+                            var jsonResult = JsonSerializer.CreateDefault().Deserialize<List<SteamAppInfo>>(new JsonTextReader(new StringReader(page.Substring(contentStart))));
                             return jsonResult?.Select(app => { app.Owned = true; return app; });
                         }
                     }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace NordaDex.XboxPlugin.Model
@@ -5,6 +6,8 @@ namespace NordaDex.XboxPlugin.Model
     public class AuthorizationResponse
     {
         public string Token { get; set; }
+
+        public DateTime NotAfter { get; set; }
 
         public XboxDisplayClaimsData DisplayClaims { get; set; }
     }

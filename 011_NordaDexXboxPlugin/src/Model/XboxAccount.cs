@@ -177,6 +177,7 @@ namespace NordaDex.XboxPlugin.Model
             {
                 try
                 {
+                    await RefreshToken(authenticationData.RefreshToken);
                     var result = await GetAuthorizationData();
                     string baseUrl = "https://titlehub.xboxlive.com/titles/batch/decoration/detail,image";
                     Dictionary<string, string> reqHeader = new Dictionary<string, string>
@@ -252,22 +253,22 @@ namespace NordaDex.XboxPlugin.Model
             var existProductIds = existMetadatas.SelectMany(p => p.Detail.Products.Select(q => q.Id));
             var splitProductIds = SplitIds(productIds.Where(p => !existProductIds.Contains(p)), splitSize);
             List<GameMetadata> metaDatas = new List<GameMetadata>();
-            try
+            foreach (var ids in splitProductIds)
             {
-                foreach (var ids in splitProductIds)
+                try
                 {
                     metaDatas.AddRange(await GetNewGamePassByProductIds(ids));
                 }
-            }
-            catch (WebException ex)
-            {
-                if (splitSize == 1)
+                catch (WebException ex)
                 {
-                    return metaDatas;
-                }
-                else
-                {
-                    throw ex;
+                    if (splitSize == 1)
+                    {
+                        continue;
+                    }
+                    else
+                    {
+                        throw ex;
+                    }
                 }
             }
 
@@ -436,7 +437,7 @@ namespace NordaDex.XboxPlugin.Model
 
         private async Task<AuthorizationResponse> GetAuthorizationData()
         {
-            if (authorizationData != null)
+            if (authorizationData != null && authorizationData.NotAfter > DateTime.UtcNow)
             {
                 return authorizationData;
             }

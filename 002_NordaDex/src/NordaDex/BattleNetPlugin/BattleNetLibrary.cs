@@ -158,6 +158,7 @@ namespace NordaDex.BattleNetPlugin
 
                 List<string> result = new List<string>();
                 var subKeys = regkey.GetSubKeyNames();
+                regkey.Dispose();
                 foreach (var subKey in subKeys)
                 {
                     using (var key = registryKey.OpenSubKey(regPath + subKey))

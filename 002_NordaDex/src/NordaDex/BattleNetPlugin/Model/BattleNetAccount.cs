@@ -34,6 +34,8 @@ namespace NordaDex.BattleNetPlugin.Model
         public async Task<bool> IsLoggedinAsync() => !string.IsNullOrEmpty((await GetBattleNetAccount()).AccessCode);
         public async Task LogOutAsync()
         {
+            // Loads the stored account first, so that logging out clears it even before any read.
+            await GetBattleNetAccount();
             try
             {
                 await battleNetAccountSemaphore.WaitAsync();
