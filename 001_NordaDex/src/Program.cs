@@ -1,5 +1,5 @@
 /*
- * Starts the launcher and lets only one copy run at a time. SigleWindow takes a named mutex; a
+ * Starts the launcher and lets only one copy run at a time. SingleWindow takes a named mutex; a
  * second copy brings the existing window forward and exits before doing any other work. The first
  * copy then binds interfaces to implementations in the default container, starts logging and
  * metrics, sets the security protocol and runs the main form until it closes. The container must
@@ -25,8 +25,8 @@ namespace NordaDex
         [STAThread]
         static void Main()
         {
-            // Signle window.
-            SigleWindow();
+            // Single window.
+            SingleWindow();
 
             // Container init.
             ContainerInit();
@@ -87,7 +87,7 @@ namespace NordaDex
         /// not just for the call that created it.
         /// </summary>
         private static System.Threading.Mutex mutex;
-        private static void SigleWindow()
+        private static void SingleWindow()
         {
             // refere LastWindowHandle:
             // https://stackoverflow.com/questions/11969024/how-to-check-if-my-process-is-already-running/11969058#11969058
@@ -116,8 +116,7 @@ namespace NordaDex
                 }
                 if (handle == IntPtr.Zero)
                 {
-                    // When no handle was saved, falls back to a lookup by the window title "Legion
-                    // Arena".
+                    // When no handle was saved, falls back to a lookup by the window title "NordaDex".
                     handle = NativeAPIs.FindWindow(null, "NordaDex");
                 }
                 if (handle != IntPtr.Zero)
