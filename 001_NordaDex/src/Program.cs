@@ -80,7 +80,7 @@ namespace NordaDex
             SimpleContainer.Default.Register<Model.IGameLibrariesManager, Model.GameLibrariesManager>();
             SimpleContainer.Default.Register<Model.ISystemInfoProvider, Model.SystemInfoProvider>();
             SimpleContainer.Default.Register<Model.IGameRankProvider, Model.GameRankProvider>();
-            SimpleContainer.Default.Register<Model.IShellMethodWarpper, Model.ShellMethodWarpper>();
+            SimpleContainer.Default.Register<Model.IShellMethodWrapper, Model.ShellMethodWrapper>();
         }
         /// <summary>
         /// Kept in a static field so the mutex object and its ownership live for the whole process,

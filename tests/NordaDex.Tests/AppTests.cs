@@ -36,7 +36,7 @@ namespace NordaDex.Tests
         [Fact]
         public void Start_answers_every_shell_method_writes_the_log_and_reports_the_launch()
         {
-            var methods = typeof(ShellMethodWarpper).GetMethods(BindingFlags.Public | BindingFlags.Instance)
+            var methods = typeof(ShellMethodWrapper).GetMethods(BindingFlags.Public | BindingFlags.Instance)
                 .Select(m => m.Name).Where(n => n.EndsWith("FromShellAsync") && n != "SelectFileFromShellAsync").ToList();
             Assert.Equal(20, methods.Count);
             foreach (var method in methods)

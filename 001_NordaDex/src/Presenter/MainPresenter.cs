@@ -26,7 +26,7 @@ namespace NordaDex.Presenter
     public class MainPresenter
     {
         private JavaScriptBridge bridge;
-        private readonly IShellMethodWarpper warpper;
+        private readonly IShellMethodWrapper wrapper;
         private readonly IMainView view;
         /// <summary>
         /// Used both in the bridge's start URI and in NavigateToLocal, so the two always point at
@@ -34,9 +34,9 @@ namespace NordaDex.Presenter
         /// </summary>
         private readonly string uiRelativePath = "/nordadex-ui/index.html";
 
-        public MainPresenter(IShellMethodWarpper warpper, IMainView view)
+        public MainPresenter(IShellMethodWrapper wrapper, IMainView view)
         {
-            this.warpper = warpper;
+            this.wrapper = wrapper;
             this.view = view;
             // The presenter lives on through this subscription, and InitWebview runs each time the
             // form raises Load.
@@ -53,19 +53,19 @@ namespace NordaDex.Presenter
                 // Selection is by name only: every public instance method ending in
                 // InjectMethodEnd is picked, and its script name is the method name with that text
                 // removed.
-                var methods = warpper.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => m.Name.EndsWith(warpper.InjectMethodEnd)).ToList();
+                var methods = wrapper.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => m.Name.EndsWith(wrapper.InjectMethodEnd)).ToList();
                 methods.ForEach(method => {
                     // CreateDelegate throws unless the method takes a Dictionary<string, object>
                     // and returns Task<object>, so any matching method with another signature
                     // makes InitWebview fail.
-                    bridge.AddScriptingHandler(method.Name.Replace(warpper.InjectMethodEnd, string.Empty), (Func<Dictionary<string, object>, Task<object>>)method.CreateDelegate(typeof(Func<Dictionary<string, object>, Task<object>>), warpper));
+                    bridge.AddScriptingHandler(method.Name.Replace(wrapper.InjectMethodEnd, string.Empty), (Func<Dictionary<string, object>, Task<object>>)method.CreateDelegate(typeof(Func<Dictionary<string, object>, Task<object>>), wrapper));
                 });
 
                 webView.NavigateToLocal(this.uiRelativePath);
                 webView.NewWindowRequested += OnNewWindowRequested;
-                warpper.Notify += OnNofity;
-                warpper.UIExecute += OnUIExecute;
-                warpper.OpenInForeground +=OnOpenInForeground;
+                wrapper.Notify += OnNotify;
+                wrapper.UIExecute += OnUIExecute;
+                wrapper.OpenInForeground +=OnOpenInForeground;
             }
         }
 
@@ -94,7 +94,7 @@ namespace NordaDex.Presenter
                                });
         }
 
-        private void OnNofity(string name, object param)
+        private void OnNotify(string name, object param)
         {
             // The async lambda runs as a fire-and-forget Action, so the try/catch inside it is the
             // only thing that sees a failed bridge.Notify.
@@ -106,7 +106,7 @@ namespace NordaDex.Presenter
                 }
                 catch (Exception ex)
                 {
-                    Logger.Exception($"Error is happened during {nameof(OnNofity)}", ex);
+                    Logger.Exception($"Error is happened during {nameof(OnNotify)}", ex);
                 }
             });
         }

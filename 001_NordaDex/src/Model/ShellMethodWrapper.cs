@@ -8,14 +8,14 @@ using System.Windows.Forms;
 
 namespace NordaDex.Model
 {
-    public class ShellMethodWarpper : IShellMethodWarpper
+    public class ShellMethodWrapper : IShellMethodWrapper
     {
         private readonly ISystemInfoProvider systemInfoProvider;
         private readonly IGameLibrariesManager gameLibrariesManager;
         private readonly IUpgrade upgrade;
         private readonly IGameRankProvider gameRankProvider;
 
-        public ShellMethodWarpper(
+        public ShellMethodWrapper(
             ISystemInfoProvider systemInfoProvider,
             IGameLibrariesManager gameLibrariesManager,
             IUpgrade upgrade,

@@ -2,7 +2,7 @@ using System;
 
 namespace NordaDex.Model
 {
-    public interface IShellMethodWarpper
+    public interface IShellMethodWrapper
     {
         string InjectMethodEnd { get; }
         event Action<string, object> Notify;
