@@ -19,7 +19,7 @@ namespace NordaDex.Model
     public class GameRankProvider : IGameRankProvider
     {
         private const string UPE_AGENT_ID = "<UPE_AGENT_ID>";
-        private const string UPE_SHRED_KEY = "<UPE_SHARED_KEY>";
+        private const string UPE_SHARED_KEY = "<UPE_SHARED_KEY>";
         private const string UPE_API_DATA = "upeData";
         private const string REGISTER_DEVICE_URL = "https://ranking-service.example/upe/auth/registerDevice";
         private const string UPE_BASE_URL = "https://ranking-service.example/upe/nordadex/api/v1";
@@ -244,14 +244,14 @@ namespace NordaDex.Model
                 {
                     byte[] hashToFind = null;
                     ulong counter = 0;
-                    bool isFound = true;
-                    var prefix = UPE_SHRED_KEY + timeStamp + userId + deviceId + UPE_AGENT_ID;
+                    bool searching = true;
+                    var prefix = UPE_SHARED_KEY + timeStamp + userId + deviceId + UPE_AGENT_ID;
 
                     var prefixBuffer = Encoding.UTF8.GetBytes(prefix);
 
                     SHA512 sha = new SHA512CryptoServiceProvider();
                     //this can take a few seconds
-                    while (isFound)
+                    while (searching)
                     {
                         //counter
                         byte[] counterbuf = cnonce = BitConverter.GetBytes(++counter);
@@ -266,7 +266,7 @@ namespace NordaDex.Model
 
                         if (hashToFind != null)
                         {
-                            isFound = (hashToFind[0] != 0 || hashToFind[1] != 0 || (hashToFind[2] & 0xC0) != 0);
+                            searching = (hashToFind[0] != 0 || hashToFind[1] != 0 || (hashToFind[2] & 0xC0) != 0);
                         }
                     }
 

@@ -25,18 +25,18 @@ namespace NordaDex.Model
         #region Private
         private string GetLanguage()
         {
-            var cluture = Thread.CurrentThread.CurrentUICulture;
+            var culture = Thread.CurrentThread.CurrentUICulture;
 
-            if (cluture.Name.Contains("pt-BR"))
+            if (culture.Name.Contains("pt-BR"))
             {
                 return "pt-BR";
             }
 
-            var languageName = cluture.TwoLetterISOLanguageName;
+            var languageName = culture.TwoLetterISOLanguageName;
 
             if (languageName == "zh")
             {
-                return cluture.Parent.Parent.Name;
+                return culture.Parent.Parent.Name;
             }
             else if (languageName == "sr")
             {
