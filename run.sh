@@ -33,9 +33,9 @@ case "${1:-}" in
         # Standard input and output are the page console; further arguments go to the program.
         shift
         if [ -n "${DISPLAY:-}" ]; then
-            mono 001_NordaDex/bin/Debug/NordaDex.exe "$@"
+            mono NordaDex/bin/Debug/NordaDex.exe "$@"
         else
-            xvfb-run -a mono 001_NordaDex/bin/Debug/NordaDex.exe "$@"
+            xvfb-run -a mono NordaDex/bin/Debug/NordaDex.exe "$@"
         fi
         ;;
     *)

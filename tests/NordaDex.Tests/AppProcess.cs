@@ -33,7 +33,7 @@ namespace NordaDex.Tests
             registry.Write(RegistryHive.LocalMachine, Root, "logseverity", 0);
             registry.Write(RegistryHive.CurrentUser, Root, "metrics", true);
             TelemetryBefore = StandIns.Telemetry().Count;
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(StandIns.RepositoryRoot, "001_NordaDex/bin/Debug/NordaDex.exe")}\"")
+            process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(StandIns.RepositoryRoot, "NordaDex/bin/Debug/NordaDex.exe")}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
