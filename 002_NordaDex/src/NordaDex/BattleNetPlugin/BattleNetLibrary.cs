@@ -16,7 +16,7 @@ namespace NordaDex.BattleNetPlugin
     using System.Linq;
     using System.Text.RegularExpressions;
     using System.Threading.Tasks;
-    using LeginArena.BattleNetPlugin.View;
+    using View;
     using Form = System.Windows.Forms.Form;
 
     public class BattleNetLibrary : BaseLibrary

@@ -1,4 +1,4 @@
-namespace LeginArena.BattleNetPlugin.View
+namespace NordaDex.BattleNetPlugin.View
 {
     partial class LoginForm
     {

@@ -5,13 +5,12 @@
  * sets canQuit and loads the logout page, whose load sets the OK result; false cancels at once.
  */
 using NordaDex.BattleNetPlugin.Presenter;
-using NordaDex.BattleNetPlugin.View;
 using NordaDex.Forms.Mvp;
 using Microsoft.Toolkit.Forms.UI.Controls;
 using System;
 using System.Windows.Forms;
 
-namespace LeginArena.BattleNetPlugin.View
+namespace NordaDex.BattleNetPlugin.View
 {
     [PresenterBinding(typeof(LoginPresenter))]
     public partial class LoginForm : MvpForm, ILoginView
