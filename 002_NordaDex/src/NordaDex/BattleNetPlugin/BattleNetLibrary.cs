@@ -21,8 +21,8 @@ namespace NordaDex.BattleNetPlugin
 
     public class BattleNetLibrary : BaseLibrary
     {
-        private const string BATTLENET_DATA_PEOTECTION_KEY = "BattleNetCachedData";
-        private const string BATTLENET_REGISTEY_PATH = @"SOFTWARE\\Microsoft\Windows\CurrentVersion\Uninstall\Battle.net";
+        private const string BATTLENET_DATA_PROTECTION_KEY = "BattleNetCachedData";
+        private const string BATTLENET_REGISTRY_PATH = @"SOFTWARE\\Microsoft\Windows\CurrentVersion\Uninstall\Battle.net";
         private const string BATTLENET_REGISTRY_KEYNAME = "InstallLocation";
         private readonly IBattleNetAccount battleNetAccount;
         private readonly IRegistry registry32;
@@ -53,7 +53,7 @@ namespace NordaDex.BattleNetPlugin
                 {
                     Games = allGames.ToList();
                 }
-                await dataProtectionStorage.WriteAsync(BATTLENET_DATA_PEOTECTION_KEY, Games);
+                await dataProtectionStorage.WriteAsync(BATTLENET_DATA_PROTECTION_KEY, Games);
                 return new GameList
                 {
                     ErrorType = errType,
@@ -74,7 +74,7 @@ namespace NordaDex.BattleNetPlugin
             return Task.FromResult(installed);
         }
         public override async Task ShowGameInstallingStatusAsync(string id) => await ExecuteInstallAsync(id);
-        protected override string StorageKey => BATTLENET_DATA_PEOTECTION_KEY;
+        protected override string StorageKey => BATTLENET_DATA_PROTECTION_KEY;
         protected override Form CreateLoginForm(Dictionary<string, object> extra) => extra.ContainsKey("region") ? new LoginForm((dynamic)extra["region"]) : new LoginForm("US");
         protected override async Task ExecuteInstallAsync(string id)
         {
@@ -184,8 +184,8 @@ namespace NordaDex.BattleNetPlugin
         private string GetBattleNetInstalledPath()
         {
             string battleNetInstalledPath;
-            bool hasValue = registry32.Read(RegistryHive.LocalMachine, BATTLENET_REGISTEY_PATH, BATTLENET_REGISTRY_KEYNAME, out battleNetInstalledPath)
-                        || registry64.Read(RegistryHive.LocalMachine, BATTLENET_REGISTEY_PATH, BATTLENET_REGISTRY_KEYNAME, out battleNetInstalledPath);
+            bool hasValue = registry32.Read(RegistryHive.LocalMachine, BATTLENET_REGISTRY_PATH, BATTLENET_REGISTRY_KEYNAME, out battleNetInstalledPath)
+                        || registry64.Read(RegistryHive.LocalMachine, BATTLENET_REGISTRY_PATH, BATTLENET_REGISTRY_KEYNAME, out battleNetInstalledPath);
             if (!hasValue) return string.Empty;
             return battleNetInstalledPath + @"\Battle.net.exe";
         }

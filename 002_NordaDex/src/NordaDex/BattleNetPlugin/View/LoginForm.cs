@@ -73,7 +73,7 @@ namespace NordaDex.BattleNetPlugin.View
             if (status)
             {
                 canQuit = true;
-                string url = GetLoginOutUrl(this.region);
+                string url = GetLogoutUrl(this.region);
                 webView.Navigate(url);
             }
             else
@@ -89,7 +89,7 @@ namespace NordaDex.BattleNetPlugin.View
             webView.Stop();
         }
 
-        private string GetLoginOutUrl(string region)
+        private string GetLogoutUrl(string region)
         {
             switch (region)
             {
