@@ -254,21 +254,21 @@ namespace NordaDex.Common.Ioc
                 // Only public instance constructors of the concrete class mapped for this
                 // interface and key are considered; the static constructor is filtered out by its
                 // name.
-                var cotrs = interfaceToClassMap[serviceType][key].GetTypeInfo().DeclaredConstructors.Where(ctor => ctor.IsPublic && ctor.Name != ".cctor").ToArray();
+                var constructors = interfaceToClassMap[serviceType][key].GetTypeInfo().DeclaredConstructors.Where(ctor => ctor.IsPublic && ctor.Name != ".cctor").ToArray();
                 // With several public constructors, the first one reflection returns that carries
                 // PreferredConstructorAttribute is used; if none carries it, resolution fails.
-                if (cotrs.Length > 1)
+                if (constructors.Length > 1)
                 {
-                    var cotr = cotrs.FirstOrDefault(ctor => ctor.GetCustomAttribute<PreferredConstructorAttribute>() != null);
-                    if (cotr == null)
+                    var constructor = constructors.FirstOrDefault(ctor => ctor.GetCustomAttribute<PreferredConstructorAttribute>() != null);
+                    if (constructor == null)
                     {
                         throw new InjectionException(serviceType.FullName + " must have an identified constructor");
                     }
 
-                    return cotr;
+                    return constructor;
                 }
 
-                return cotrs[0];
+                return constructors[0];
             }
         }
     }

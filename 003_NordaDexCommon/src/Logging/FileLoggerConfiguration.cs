@@ -50,8 +50,8 @@ namespace NordaDex.Common.Logging
         {
             try
             {
-                const int defaultValue = 3;
-                int value = registry.Read(RegistryHive.LocalMachine, Constants.NORDADEX_REGISTRY_ROOT, "logseverity", out int serverity) ? serverity : defaultValue;
+                const int defaultValue = (int)LogSeverity.Critical;
+                int value = registry.Read(RegistryHive.LocalMachine, Constants.NORDADEX_REGISTRY_ROOT, "logseverity", out int severity) ? severity : defaultValue;
                 LogSeverity = (LogSeverity)value;
             }
             catch

@@ -13,7 +13,7 @@ namespace NordaDex.Common.Native
     internal enum CredType : int
     {
         Generic = 1,
-        DomainRassword = 2,
+        DomainPassword = 2,
         DomainCertificate = 3,
         DomainVisiblePassword = 4,
         GenericCertificate = 5,

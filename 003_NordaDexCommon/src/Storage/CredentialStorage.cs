@@ -66,7 +66,7 @@ namespace NordaDex.Common.Storage
                     targetName = key + sessionID,
                     credentialBlob = pCredentialBlob,
                     credentialBlobSize = buffer.Length,
-                    persist = 2,
+                    persist = (int)CredentialPersistence.LocalMachine,
                     attributeCount = 0
                 };
 
