@@ -21,7 +21,7 @@ namespace NordaDex.Common.Http
 {
     public class CustomHttpClient : IHttpClient
     {
-        public async Task<T> GetAsync<T>(Uri uri, IDictionary<string, string> httpHearders, bool clearHeaders = false)
+        public async Task<T> GetAsync<T>(Uri uri, IDictionary<string, string> httpHeaders, bool clearHeaders = false)
         {
             // A null uri also fails here, since uri?.Scheme is then null and not equal to "https".
             if (Uri.UriSchemeHttps != uri?.Scheme)
@@ -29,21 +29,21 @@ namespace NordaDex.Common.Http
                 throw new ArgumentException("uri must be https.", nameof(uri));
             }
 
-            using (var httpClient = BuildHttpClient(clearHeaders, httpHearders))
+            using (var httpClient = BuildHttpClient(clearHeaders, httpHeaders))
             {
                 var res = await httpClient.GetAsync(uri);
                 return await HandleHttpResponse<T>(res);
             }
         }
 
-        public async Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHearders = null, bool clearHeaders = false)
+        public async Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHeaders = null, bool clearHeaders = false)
         {
             if (Uri.UriSchemeHttps != uri?.Scheme)
             {
                 throw new ArgumentException("uri must be https.", nameof(uri));
             }
 
-            using (var httpClient = BuildHttpClient(clearHeaders, httpHearders))
+            using (var httpClient = BuildHttpClient(clearHeaders, httpHeaders))
             {
                 HttpContent httpContent = null;
                 // A null body posts no content at all, rather than the JSON text null.
@@ -87,7 +87,7 @@ namespace NordaDex.Common.Http
             throw new CustomHttpException($"Http request failed, error code is {response.StatusCode}", response.StatusCode);
         }
 
-        private HttpClient BuildHttpClient(bool clearHeaders, IDictionary<string, string> httpHearders)
+        private HttpClient BuildHttpClient(bool clearHeaders, IDictionary<string, string> httpHeaders)
         {
             var httpClient = new HttpClient();
 
@@ -96,9 +96,9 @@ namespace NordaDex.Common.Http
                 httpClient.DefaultRequestHeaders.Clear();
             }
 
-            if (httpHearders != null)
+            if (httpHeaders != null)
             {
-                httpHearders.ToList().ForEach(kv => httpClient.DefaultRequestHeaders.Add(kv.Key, kv.Value));
+                httpHeaders.ToList().ForEach(kv => httpClient.DefaultRequestHeaders.Add(kv.Key, kv.Value));
             }
 
             return httpClient;

@@ -10,8 +10,8 @@ namespace NordaDex.Core.Http
     /// </summary>
     public interface IHttpClient
     {
-        Task<T> GetAsync<T>(Uri uri, IDictionary<string, string> httpHearders, bool clearHeaders = false);
+        Task<T> GetAsync<T>(Uri uri, IDictionary<string, string> httpHeaders, bool clearHeaders = false);
 
-        Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHearders = null, bool clearHeaders = false);
+        Task<T> PostAsync<T, U>(Uri uri, U body, IDictionary<string, string> httpHeaders = null, bool clearHeaders = false);
     }
 }
