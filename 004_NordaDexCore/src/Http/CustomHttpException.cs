@@ -8,11 +8,11 @@ namespace NordaDex.Core.Http
     /// </summary>
     public class CustomHttpException : Exception
     {
-        public HttpStatusCode httpStatsCode { get; }
+        public HttpStatusCode StatusCode { get; }
 
         public CustomHttpException(string message, HttpStatusCode code) : base(message)
         {
-            this.httpStatsCode = code;
+            this.StatusCode = code;
         }
     }
 }

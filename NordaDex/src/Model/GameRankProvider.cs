@@ -61,7 +61,7 @@ namespace NordaDex.Model
             }
             catch (CustomHttpException e)
             {
-                if (e.httpStatsCode == HttpStatusCode.Unauthorized)
+                if (e.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     err = GameLibraryExceptionType.Forbidden;
                 }
@@ -115,7 +115,7 @@ namespace NordaDex.Model
                 catch (CustomHttpException e)
                 {
                     //When HttpStatusCode is Unauthorized, register APIKey first then get GameRank again.
-                    if (e.httpStatsCode != HttpStatusCode.Unauthorized)
+                    if (e.StatusCode != HttpStatusCode.Unauthorized)
                     {
                         throw e;
                     }
