@@ -114,7 +114,7 @@ namespace NordaDex.EpicPlugin
         protected override async Task OnGameLaunchingAsync(string id)
         {
             var launcher = await CheckLauncher(id);
-            ExcuteLaunchingAction(() => Start(launcher, $"com.epicgames.launcher://apps/{id}?action=launch"));
+            ExecuteLaunchingAction(() => Start(launcher, $"com.epicgames.launcher://apps/{id}?action=launch"));
         }
 
         protected override async Task<IEnumerable<GameInfo>> GetInstalledGames()

@@ -101,7 +101,7 @@ namespace NordaDex.SteamPlugin
         protected override async Task OnGameLaunchingAsync(string id)
         {
             var steamExe = await CheckSteamExe(id);
-            ExcuteLaunchingAction(() => Start(steamExe, "steam://rungameid/" + id));
+            ExecuteLaunchingAction(() => Start(steamExe, "steam://rungameid/" + id));
         }
 
         protected override async Task<IEnumerable<GameInfo>> GetInstalledGames()

@@ -68,7 +68,7 @@ namespace NordaDex.XboxPlugin
                 throw new GameLibraryException(GameLibraryExceptionType.NoInstalledPackage);
             }
 
-            ExcuteLaunchingAction(async () =>
+            ExecuteLaunchingAction(async () =>
             {
                 try
                 {

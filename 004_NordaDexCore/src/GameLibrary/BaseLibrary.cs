@@ -361,7 +361,7 @@ namespace NordaDex.Core.GameLibrary
         /// <summary>
         /// Subclasses call this to pass their launch work to the GameLaunching subscriber.
         /// </summary>
-        protected void ExcuteLaunchingAction(Action action)
+        protected void ExecuteLaunchingAction(Action action)
         {
             GameLaunching?.Invoke(action);
         }

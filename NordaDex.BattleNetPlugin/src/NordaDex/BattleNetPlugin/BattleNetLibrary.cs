@@ -209,7 +209,7 @@ namespace NordaDex.BattleNetPlugin
             }
             var installPath = GetBattleNetInstalledPath();
             await CheckBattleNetInstalledPath(installPath);
-            ExcuteLaunchingAction(() =>
+            ExecuteLaunchingAction(() =>
             {
                 try
                 {
