@@ -211,7 +211,7 @@ namespace NordaDex.CustomGamePlugin
             }
         }
 
-        public async Task<GameInfo> LanuchGameAsync(string id)
+        public async Task<GameInfo> LaunchGameAsync(string id)
         {
 
             CustomGameInfo gameInfo = null;

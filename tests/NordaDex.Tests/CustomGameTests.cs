@@ -112,15 +112,15 @@ namespace NordaDex.Tests
             library = NewLibrary();
             Assert.Equal(4, (await library.GetCustomGamesAsync()).GamesMetadata.Count());
 
-            Assert.Equal(1, (await library.LanuchGameAsync(alphaId)).PlayCount);
-            await library.LanuchGameAsync(gamma.Id);
-            await library.LanuchGameAsync(delta.Id);
-            await library.LanuchGameAsync("Contoso.Racing_8wekyb3d8bbwe");
+            Assert.Equal(1, (await library.LaunchGameAsync(alphaId)).PlayCount);
+            await library.LaunchGameAsync(gamma.Id);
+            await library.LaunchGameAsync(delta.Id);
+            await library.LaunchGameAsync("Contoso.Racing_8wekyb3d8bbwe");
             Assert.True(StandIns.WaitFor(() => Launches(alpha).Contains("Alpha" + suffix + ".exe --fullscreen") && Launches(Path.Combine(racing, "Racing.exe")).Length == 1));
             Assert.True(StandIns.WaitFor(() => Launches(Path.Combine(root, "games", "Delta" + suffix, "x")).Length == 1 && Launches(Path.Combine(root, "games", "Gamma" + suffix, "x")).Length == 1));
             Assert.True(StandIns.WaitFor(() => StandIns.Telemetry().Skip(telemetry).Count(m => (string)m["events"][0]["e_data"]["LibraryName"] == "local" && ((string)m["events"][0]["e_data"]["GameName"]).Contains(suffix)) == 2));
             Assert.DoesNotContain(StandIns.Telemetry().Skip(telemetry), m => (string)m["events"][0]["e_data"]["GameName"] == "Gamma" + suffix);
-            Assert.Equal(GameLibraryExceptionType.LaunchGameFail, (await Assert.ThrowsAsync<GameLibraryException>(() => library.LanuchGameAsync("unknown"))).Reason);
+            Assert.Equal(GameLibraryExceptionType.LaunchGameFail, (await Assert.ThrowsAsync<GameLibraryException>(() => library.LaunchGameAsync("unknown"))).Reason);
 
             await library.RemoveGameAsync(gamma.Id);
             Assert.DoesNotContain((await NewLibrary().GetCustomGamesAsync()).GamesMetadata, g => g.Id == gamma.Id);
@@ -138,7 +138,7 @@ namespace NordaDex.Tests
 
             var tampered = await library.AddGameByPathAsync(signed);
             var kept = await library.AddGameByPathAsync(Program("Kept" + suffix));
-            Assert.Equal(GameLibraryExceptionType.StartWin32ProcessNotFoundFile, (await Assert.ThrowsAsync<GameLibraryException>(() => library.LanuchGameAsync(tampered.Id))).Reason);
+            Assert.Equal(GameLibraryExceptionType.StartWin32ProcessNotFoundFile, (await Assert.ThrowsAsync<GameLibraryException>(() => library.LaunchGameAsync(tampered.Id))).Reason);
 
             var changes = new List<GameInfo[]>();
             library.GamesChanged += games => changes.Add(games.ToArray());

@@ -15,7 +15,7 @@ namespace NordaDex.Core.GameLibrary
 
         Task RemoveGameAsync(string id);
 
-        Task<GameInfo> LanuchGameAsync(string id);
+        Task<GameInfo> LaunchGameAsync(string id);
 
         Task<GameList> GetCustomGamesAsync();
 

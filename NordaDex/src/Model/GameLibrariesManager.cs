@@ -115,7 +115,7 @@ namespace NordaDex.Model
                 try
                 {
                     customGame.GameLaunching += OnGameLaunching;
-                    var game = await customGame.LanuchGameAsync(gameId);
+                    var game = await customGame.LaunchGameAsync(gameId);
                     return new GameLibraryResponse<GameInfo> { Success = true, Data = game };
                 }
                 catch (GameLibraryException e)
