@@ -9,8 +9,8 @@ namespace NordaDex.Core.Metrics
         void Collect(string metricsType, IDictionary<string, string> metricsData = null, bool alwaysSend = false);
 
         /// <summary>
-        /// Same as Collect but blocks until the data is sent. alwaysSend presumably bypasses
-        /// Disable.
+        /// Same as Collect but blocks until the data is sent. alwaysSend sends even while
+        /// collection is disabled.
         /// </summary>
         void CollectSync(string metricsType, IDictionary<string, string> metricsData = null, bool alwaysSend = false);
 
