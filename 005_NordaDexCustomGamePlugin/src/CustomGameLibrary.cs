@@ -409,8 +409,7 @@ namespace NordaDex.CustomGamePlugin
             try
             {
                 var startPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonStartMenu), "Programs");
-                var tempApps = await GetShortcutProgramsFromFolder(startPath);
-                apps.AddRange(tempApps);
+                apps.AddRange(await GetShortcutProgramsFromFolder(startPath));
             }
             catch (Exception ex)
             {
@@ -420,8 +419,7 @@ namespace NordaDex.CustomGamePlugin
             try
             {
                 var userPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.StartMenu), "Programs");
-                var tempApps = await GetShortcutProgramsFromFolder(userPath);
-                apps.AddRange(tempApps);
+                apps.AddRange(await GetShortcutProgramsFromFolder(userPath));
             }
             catch (Exception ex)
             {
@@ -439,8 +437,8 @@ namespace NordaDex.CustomGamePlugin
                var innerPaths = new string[] { @"\system32\", @"\windows\" };
                var shell = new WshShell();
                var results = new List<CustomGameInfo>();
-               var ex = new SafeFileEnumerator(path, "*.lnk", SearchOption.AllDirectories);
-               foreach (FileSystemInfo shortcut in ex)
+               var shortcuts = new SafeFileEnumerator(path, "*.lnk", SearchOption.AllDirectories);
+               foreach (FileSystemInfo shortcut in shortcuts)
                {
                    // Skip directories, just in case :) Also to save a redundant check on system paths.
                    if (shortcut.Attributes.HasFlag(FileAttributes.Directory)
@@ -450,9 +448,9 @@ namespace NordaDex.CustomGamePlugin
                    }
 
                    // Now get the file TargetPath to see if it exists and is not under the path we want to ignore
-                   var sl = (IWshShortcut)shell.CreateShortcut(shortcut.FullName);
+                   var link = (IWshShortcut)shell.CreateShortcut(shortcut.FullName);
 
-                   var target = GetFullExePath(sl.TargetPath, sl.WorkingDirectory);
+                   var target = GetFullExePath(link.TargetPath, link.WorkingDirectory);
                    if (!File.Exists(target) || innerPaths.FirstOrDefault(p => target.IndexOf(p, StringComparison.OrdinalIgnoreCase) >= 0) != null || IsPathUninstaller(target))
                    {
                        continue;
@@ -477,8 +475,8 @@ namespace NordaDex.CustomGamePlugin
                        Name = name,
                        InstalledPath = target,
                        LibraryName = LOCAL_PLATFORM,
-                       Win32Arguments = sl.Arguments,
-                       Icon = ImageToBase64(sl.IconLocation, target, true)
+                       Win32Arguments = link.Arguments,
+                       Icon = ImageToBase64(link.IconLocation, target, true)
                    });
                }
                return results;
@@ -514,7 +512,6 @@ namespace NordaDex.CustomGamePlugin
                 {
                     imagePath = iconPath;
                 }
-                var index = match.Groups[2].Value;
                 if (!File.Exists(imagePath))
                 {
                     return null;
