@@ -24,9 +24,9 @@ namespace NordaDex.EpicPlugin.Presenter
         
         private async void ContentLoaded(string content)
         {
-            var closeResult = await  epicAccount.SetAccountInfoAsync(content);
+            var result = await epicAccount.SetAccountInfoAsync(content);
             // A null answer leaves the window open for later loads.
-            if (closeResult is var result && result != null)
+            if (result != null)
             {
                 this.view.Close(result.Value);
             }
