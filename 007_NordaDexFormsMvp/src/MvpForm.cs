@@ -23,7 +23,7 @@ namespace NordaDex.Forms.Mvp
         /// Primary screen width in Forms units over WPF device-independent units; for example, 1920
         /// / 1280 gives 1.5.
         /// </summary>
-        private double dpi = Screen.PrimaryScreen.Bounds.Width / SystemParameters.PrimaryScreenWidth;
+        private double scaleFactor = Screen.PrimaryScreen.Bounds.Width / SystemParameters.PrimaryScreenWidth;
 
         public MvpForm()
         {
@@ -37,7 +37,7 @@ namespace NordaDex.Forms.Mvp
         protected System.Drawing.Size TransformPixelSize(int width, int height)
         {
             // Fractions are truncated: with a factor of 1.5, (201, 100) becomes (301, 150).
-            return new System.Drawing.Size((int)(width * dpi), (int)(height * dpi));
+            return new System.Drawing.Size((int)(width * scaleFactor), (int)(height * scaleFactor));
         }
 
         protected void UseImmersiveDarkMode()

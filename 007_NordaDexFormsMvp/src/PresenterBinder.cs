@@ -22,14 +22,14 @@ namespace NordaDex.Forms.Mvp
         {
             try
             {
-                var presenterBindings = view.GetType().GetCustomAttribute<PresenterBindingAttribute>();
+                var presenterBinding = view.GetType().GetCustomAttribute<PresenterBindingAttribute>();
 
-                if (presenterBindings == null)
+                if (presenterBinding == null)
                 {
                     return;
                 }
 
-                var constructor = presenterBindings.PresenterType.GetConstructors()[0];
+                var constructor = presenterBinding.PresenterType.GetConstructors()[0];
 
                 var parameters = constructor.GetParameters();
                 var arguments = new object[parameters.Length];
