@@ -520,11 +520,11 @@ namespace NordaDex.Metrics
 			return allTransmitted;
 		}
 
-		private bool Pause(int PauseTime)
+		private bool Pause(int pauseTime)
 		{
 			// Exit if event raised, lets pass pausetime as 100ms  
 			bool threadKillEventReceived = false;
-			if (threadKilledEvent.WaitOne(PauseTime))
+			if (threadKilledEvent.WaitOne(pauseTime))
 			{
 				threadKillEventReceived = true;
 			}

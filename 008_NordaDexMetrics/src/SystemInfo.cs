@@ -240,9 +240,9 @@ namespace NordaDex.Metrics
                 if (bufferSize > 0)
                 {
                     buffer = Marshal.AllocHGlobal((int)bufferSize);
-                    var error = NativeMethods.GetSystemFirmwareTable(this.RSMB, 0, buffer, bufferSize);
+                    var readSize = NativeMethods.GetSystemFirmwareTable(this.RSMB, 0, buffer, bufferSize);
 
-                    if (error > 0 && bufferSize == error)
+                    if (readSize > 0 && bufferSize == readSize)
                     {
                         bytes = new byte[bufferSize - 8];
                         Marshal.Copy(new IntPtr(buffer.ToInt64() + 8), bytes, 0x00, (int)bufferSize - 0x8);
