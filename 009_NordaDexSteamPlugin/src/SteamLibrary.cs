@@ -165,7 +165,7 @@ namespace NordaDex.SteamPlugin
 
         private string GetSteamExePath()
         {
-            return registry32.Read(RegistryHive.LocalMachine, Constants.STREAM_REGISTRY_PATH, Constants.STREAM_INSTALLED_KEY, out string installPath)
+            return registry32.Read(RegistryHive.LocalMachine, Constants.STEAM_REGISTRY_PATH, Constants.STEAM_INSTALLED_KEY, out string installPath)
                 ? Path.Combine(installPath, STEAM_EXE)
                 : string.Empty;
         }
