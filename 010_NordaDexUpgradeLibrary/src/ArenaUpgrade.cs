@@ -16,7 +16,7 @@ namespace NordaDex.UpgradeLibrary
     {
         #region Field
         private const string UPGRADE_URL = "https://updates.example/Arena/Upgrade.xml";
-        private readonly object l = new object();
+        private readonly object upgradeXmlLock = new object();
         private UpgradeXml upgradeXml;
         #endregion
 
@@ -49,7 +49,7 @@ namespace NordaDex.UpgradeLibrary
                         {
 
                             var newUpgradeXml = serializer.Deserialize(xmlReader) as UpgradeXml;
-                            lock (l)
+                            lock (upgradeXmlLock)
                             {
                                 if (upgradeXml?.MandatoryVersion == newUpgradeXml?.MandatoryVersion)
                                 {
@@ -59,9 +59,9 @@ namespace NordaDex.UpgradeLibrary
 
                             if (newUpgradeXml?.MandatoryDownloadUri != null)
                             {
-                                newUpgradeXml.MandatoryPath = await DownLoadAsync(newUpgradeXml.MandatoryDownloadUri);
+                                newUpgradeXml.MandatoryPath = await DownloadAsync(newUpgradeXml.MandatoryDownloadUri);
 
-                                lock (l)
+                                lock (upgradeXmlLock)
                                 {
                                     upgradeXml = newUpgradeXml;
                                 }
@@ -88,7 +88,7 @@ namespace NordaDex.UpgradeLibrary
             try
             {
                 string path;
-                lock (l)
+                lock (upgradeXmlLock)
                 {
                     if (string.IsNullOrEmpty(upgradeXml?.MandatoryPath))
                     {
@@ -127,11 +127,10 @@ namespace NordaDex.UpgradeLibrary
 
                 await Task.Delay(1000);
                 Environment.Exit(0);
-                return;
             });
         }
 
-        private async Task<string> DownLoadAsync(Uri downloadUri)
+        private async Task<string> DownloadAsync(Uri downloadUri)
         {
             var localFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra\\NordaDex", "Installer");
 
@@ -191,7 +190,7 @@ namespace NordaDex.UpgradeLibrary
         {
             get
             {
-                lock (l)
+                lock (upgradeXmlLock)
                 {
                     return new UpgradeInfo
                     {
