@@ -114,9 +114,9 @@ namespace NordaDex.XboxPlugin
             var installedPackages = GetLocalUWPPackages();
 
             // Get All installed apps
-            var installeGamedApps = await GetInstalledApps(installedPackages);
+            var installedGameApps = await GetInstalledApps(installedPackages);
                 
-            var xboxGames = await CombineApps(webApps, installeGamedApps, installedPackages);
+            var xboxGames = await CombineApps(webApps, installedGameApps, installedPackages);
             await WriteProductIdsMap();
 
             try
@@ -137,14 +137,14 @@ namespace NordaDex.XboxPlugin
             }
         }
 
-        private async Task<IEnumerable<GameInfo>> CombineApps(IEnumerable<GameMetadata> webApps, IEnumerable<GameMetadata> installeGamedApps, IEnumerable<Package> installedPackages)
+        private async Task<IEnumerable<GameInfo>> CombineApps(IEnumerable<GameMetadata> webApps, IEnumerable<GameMetadata> installedGameApps, IEnumerable<Package> installedPackages)
         {
             // combines apps
-            var installedGamePackages = installedPackages.Where(p => installeGamedApps.Select(q => q.Id).Contains(p.Id.FamilyName)).ToList();
+            var installedGamePackages = installedPackages.Where(p => installedGameApps.Select(q => q.Id).Contains(p.Id.FamilyName)).ToList();
             IEnumerable<GameMetadata> allApps = webApps != null ? webApps : Enumerable.Empty<GameMetadata>();
-            if (installeGamedApps?.Count() > 0)
+            if (installedGameApps?.Count() > 0)
             {
-                allApps = allApps.Concat(installeGamedApps);
+                allApps = allApps.Concat(installedGameApps);
             }
 
             var gameInfos = new List<GameInfo>();

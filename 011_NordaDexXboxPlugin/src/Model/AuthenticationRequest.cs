@@ -6,17 +6,17 @@ namespace NordaDex.XboxPlugin.Model
 
         public string TokenType { get; set; }
 
-        public AthenticationReqProperties Properties { get; set; }
+        public AuthenticationReqProperties Properties { get; set; }
 
         public static AuthenticationRequest Default => new AuthenticationRequest 
                                                         { 
                                                             RelyingParty = "http://auth.xboxlive.com", 
                                                             TokenType = "JWT", 
-                                                            Properties = AthenticationReqProperties.Default 
+                                                            Properties = AuthenticationReqProperties.Default 
                                                         };
     }
 
-    public class AthenticationReqProperties
+    public class AuthenticationReqProperties
     {
         public string AuthMethod { get; set; }
 
@@ -24,7 +24,7 @@ namespace NordaDex.XboxPlugin.Model
 
         public string RpsTicket { get; set; }
 
-        public static AthenticationReqProperties Default => new AthenticationReqProperties 
+        public static AuthenticationReqProperties Default => new AuthenticationReqProperties 
                                                             { 
                                                                 AuthMethod = "RPS", 
                                                                 SiteName = "user.auth.xboxlive.com" 

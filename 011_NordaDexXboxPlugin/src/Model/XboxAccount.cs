@@ -188,8 +188,8 @@ namespace NordaDex.XboxPlugin.Model
                     };
 
                     List<GameMetadata> metadatas = new List<GameMetadata>();
-                    var splitFamilynames = SplitIds(familyNames, 50);
-                    foreach (var familyNameGroup in splitFamilynames)
+                    var splitFamilyNames = SplitIds(familyNames, Constants.XBOX_GAMES_SPLITSIZE);
+                    foreach (var familyNameGroup in splitFamilyNames)
                     {
                         Dictionary<string, List<string>> id = new Dictionary<string, List<string>>
                         {
@@ -202,10 +202,10 @@ namespace NordaDex.XboxPlugin.Model
 
                     foreach (var metadata in metadatas)
                     {
-                        var realFamilyIds = familyNames.FirstOrDefault(p => p.ToUpperInvariant() == metadata.Id.ToUpperInvariant());
-                        if (!string.IsNullOrEmpty(realFamilyIds))
+                        var realFamilyId = familyNames.FirstOrDefault(p => p.ToUpperInvariant() == metadata.Id.ToUpperInvariant());
+                        if (!string.IsNullOrEmpty(realFamilyId))
                         {
-                            metadata.Id = realFamilyIds;
+                            metadata.Id = realFamilyId;
                         }
                     }
 
@@ -245,7 +245,7 @@ namespace NordaDex.XboxPlugin.Model
         private async Task<IEnumerable<GameMetadata>> GetNewGamePassByProductIds(IEnumerable<string> productIds)
         {
             var productResponse = await httpClient.GetAsync<GameProductResponse>(new Uri(string.Format(XBOX_GAMESPASS_PRODUCTDATA, string.Join(",", productIds))), null, true);
-            return productResponse?.Products?.Select(p => ConverToGameMetadata(p)) ?? Enumerable.Empty<GameMetadata>();
+            return productResponse?.Products?.Select(p => ConvertToGameMetadata(p)) ?? Enumerable.Empty<GameMetadata>();
         }
 
         private async Task<IEnumerable<GameMetadata>> GetRemainGamePassByProductIds(IEnumerable<string> productIds, IEnumerable<GameMetadata> existMetadatas, int splitSize)
@@ -285,7 +285,7 @@ namespace NordaDex.XboxPlugin.Model
             List<GameMetadata> metaDatas = new List<GameMetadata>();
             try
             {
-                metaDatas.AddRange(await GetRemainGamePassByProductIds(productIds, metaDatas, 50));
+                metaDatas.AddRange(await GetRemainGamePassByProductIds(productIds, metaDatas, Constants.XBOX_GAMES_SPLITSIZE));
             }
             catch (WebException)
             {
@@ -365,8 +365,8 @@ namespace NordaDex.XboxPlugin.Model
             try
             {
                 string notificationUrl = "https://catalog.gamepass.com/sigls/v2?id=fdd9e2a7-0fee-49f6-ad69-4354098401ff&language=en-us&market=US";
-                var productIdResonses = await httpClient.GetAsync<List<ProductIdResponse>>(new Uri(notificationUrl), null, true);
-                return productIdResonses?.Where(p => !string.IsNullOrEmpty(p.Id))?.Select(p => p.Id) ?? Enumerable.Empty<string>();
+                var productIdResponses = await httpClient.GetAsync<List<ProductIdResponse>>(new Uri(notificationUrl), null, true);
+                return productIdResponses?.Where(p => !string.IsNullOrEmpty(p.Id))?.Select(p => p.Id) ?? Enumerable.Empty<string>();
             }
             catch (Exception e)
             {
@@ -410,8 +410,8 @@ namespace NordaDex.XboxPlugin.Model
                                  "&redirect_uri=https://login.live.com/oauth20_desktop.srf" +
                                  "&refresh_token=" + oldRefreshToken;
 
-            var respones = await GetTokens("https://login.live.com/oauth20_token.srf", requestBody);
-            if (respones == null)
+            var response = await GetTokens("https://login.live.com/oauth20_token.srf", requestBody);
+            if (response == null)
             {
                 throw new GameLibraryException(GameLibraryExceptionType.RefreshTokenFaild);
             }
@@ -421,9 +421,9 @@ namespace NordaDex.XboxPlugin.Model
                 await xboxAccountSemaphore.WaitAsync();
                 authenticationData = new AuthenticationResponse
                 {
-                    AccessToken = respones.AccessToken,
-                    RefreshToken = respones.RefreshToken,
-                    ExpiresIn = respones.ExpiresIn
+                    AccessToken = response.AccessToken,
+                    RefreshToken = response.RefreshToken,
+                    ExpiresIn = response.ExpiresIn
                 };
 
                 await dataProtectionStorage.WriteAsync("NordaDex.Xbox", authenticationData.RefreshToken);
@@ -544,11 +544,11 @@ namespace NordaDex.XboxPlugin.Model
             }
         }
 
-        private Dictionary<string, string> ParseFragment(string queryString, char[] delimeters)
+        private Dictionary<string, string> ParseFragment(string queryString, char[] delimiters)
         {
             Dictionary<string, string> nameValueDict = new Dictionary<string, string>();
 
-            string[] nameValuePairs = queryString.Split(delimeters, StringSplitOptions.RemoveEmptyEntries);
+            string[] nameValuePairs = queryString.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             foreach (var nameValuePair in nameValuePairs)
             {
                 string[] wholeValue = nameValuePair.Split(new char[] { '=' });
@@ -558,7 +558,7 @@ namespace NordaDex.XboxPlugin.Model
             return nameValueDict;
         }
 
-        private GameMetadata ConverToGameMetadata(GameProduct product)
+        private GameMetadata ConvertToGameMetadata(GameProduct product)
         {
             var metadata = new GameMetadata
             {
