@@ -122,8 +122,7 @@ namespace NordaDex.XboxPlugin
             try
             {
                 await gamesSemaphore.WaitAsync();
-                var combinedGames = await CombineGames(Games.ToList(), xboxGames.ToList());
-                Games = combinedGames;
+                Games = await CombineGames(Games.ToList(), xboxGames.ToList());
                 return new GameList()
                 {
                     IsCompleted = errType == null,
@@ -154,8 +153,7 @@ namespace NordaDex.XboxPlugin
                 gameInfos.Add(await GetGameInfo(metadata, package));
             }
 
-            var result = gameInfos.GroupBy(p => p.Id).Select(p => p.First());
-            return result;
+            return gameInfos.GroupBy(p => p.Id).Select(p => p.First());
         }
 
         private async Task<IEnumerable<GameMetadata>> GetInstalledApps(IEnumerable<Package> installedPackages, bool isUpdateGameApps = true)
@@ -200,10 +198,8 @@ namespace NordaDex.XboxPlugin
                 Logger.Exception($"Gat {Name} installed apps exception", ex);
             }
 
-            var installedMetadatas = (appMetadatas ?? Enumerable.Empty<GameMetadata>())
+            return (appMetadatas ?? Enumerable.Empty<GameMetadata>())
                 .Where(p => p.Type == "Game" && installedPackages.Select(q => q.Id.FamilyName).Contains(p.Id)).ToList();
-
-            return installedMetadatas;
         }
 
         private async Task<IEnumerable<GameMetadata>> ReadAppMetadatas()
@@ -216,8 +212,7 @@ namespace NordaDex.XboxPlugin
                     localAppMetadatas = await dataProtectionStorage.ReadAsync<List<GameMetadata>>("XboxAppsCachedData");
                 }
 
-                var metadatas = JsonConvert.DeserializeObject<List<GameMetadata>>(JsonConvert.SerializeObject(localAppMetadatas));
-                return metadatas;
+                return JsonConvert.DeserializeObject<List<GameMetadata>>(JsonConvert.SerializeObject(localAppMetadatas));
             }
             finally
             {
@@ -420,9 +415,7 @@ namespace NordaDex.XboxPlugin
         {
             try
             {
-                var userId = string.Empty;
-
-                return new PackageManager().FindPackagesForUser(userId)
+                return new PackageManager().FindPackagesForUser(string.Empty)
                     .Where(x => !x.IsFramework && !x.IsResourcePackage && x.SignatureKind == PackageSignatureKind.Store)
                     .Where(x => x.InstalledLocation != null).ToList();
             }
